@@ -1,0 +1,11 @@
+namespace Comfort.Modules.Cluster.Windows;
+
+// Состояния режима Needlesweep.
+public enum NeedlesweepState
+{
+    Unknown,
+    Off,
+    Standard,
+    LedStaging,
+    Fullsweep,
+}

@@ -1,0 +1,20 @@
+namespace Comfort.Modules.Comfort.Windows.Patch
+{
+    public enum MirrorApplyState
+    {
+        Applied,
+        VerifyFailed,
+        EnableFailed
+    }
+
+    /// <summary>
+    /// The steps are listed in the order they run: disable, write, verify, enable.
+    /// </summary>
+    public enum MirrorApplyStep
+    {
+        Disabling,
+        Writing,
+        Verifying,
+        Enabling
+    }
+}

@@ -1,0 +1,8 @@
+namespace Comfort.Windows;
+
+public enum StartupModeChoice
+{
+    Comfort,
+    Airbag,
+    Cluster,
+}
