@@ -13,7 +13,7 @@ public static class ClusterDumpValues
     {
         // Each curve is all-or-nothing: if any of its four words can't be read, the whole curve is
         // null rather than partly filled.
-        int?[] Quad(int a, int b, int c, int d)
+        int[]? Quad(int a, int b, int c, int d)
         {
             var va = dump.Le16(a); var vb = dump.Le16(b);
             var vc = dump.Le16(c); var vd = dump.Le16(d);

@@ -58,11 +58,8 @@ public sealed class ClusterDumpWorkspace
                 return null;
             }
 
-            // This copies the reader and sets Layout only on the copy if ClusterDumpReader is a
-            // struct; if it is a class, the assignment also changes the instance Reader returned.
-            var annotated = dump;
-            annotated.Layout = layout;
-            return annotated;
+            // ClusterDumpReader is a record struct: the copy carries the layout, Reader stays as it is.
+            return dump with { Layout = layout };
         }
     }
 

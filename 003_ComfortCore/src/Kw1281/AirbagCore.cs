@@ -1,5 +1,4 @@
 using System;
-using Kw1281Core;
 
 namespace Comfort.Core.Kw1281;
 

@@ -64,7 +64,7 @@ public static partial class AirbagDumpHelper
             info = new AirbagIdentInfo(
                 Kind: AirbagDumpKind.VW61,
                 DumpSizeBytes: 768,
-                SizeText: "768",
+                DumpLengthArgument: "768",
                 EcuDisplayLine: ecu);
         }
         else if (Regex.IsMatch(combined, @"\bVW51\b", RegexOptions.IgnoreCase))
@@ -72,7 +72,7 @@ public static partial class AirbagDumpHelper
             info = new AirbagIdentInfo(
                 Kind: AirbagDumpKind.VW51,
                 DumpSizeBytes: 512,
-                SizeText: "0x200",
+                DumpLengthArgument: "0x200",
                 EcuDisplayLine: ecu);
         }
 
@@ -94,12 +94,12 @@ public static partial class AirbagDumpHelper
             512 => new AirbagIdentInfo(
                 Kind: AirbagDumpKind.VW51,
                 DumpSizeBytes: 512,
-                SizeText: "0x200",
+                DumpLengthArgument: "0x200",
                 EcuDisplayLine: ecuDisplayLine),
             768 => new AirbagIdentInfo(
                 Kind: AirbagDumpKind.VW61,
                 DumpSizeBytes: 768,
-                SizeText: "768",
+                DumpLengthArgument: "768",
                 EcuDisplayLine: ecuDisplayLine),
             _ => null,
         };
@@ -217,7 +217,7 @@ public static partial class AirbagDumpHelper
                     return new AirbagCrashStatusInfo(
                         Status: AirbagCrashDataStatus.CrashDataStored,
                         DtcCode: code,
-                        Evidence: line);
+                        MatchedLine: line);
                 }
             }
 
@@ -226,7 +226,7 @@ public static partial class AirbagDumpHelper
             {
                 return new AirbagCrashStatusInfo(
                     Status: AirbagCrashDataStatus.CrashDataStored,
-                    Evidence: line);
+                    MatchedLine: line);
             }
         }
 

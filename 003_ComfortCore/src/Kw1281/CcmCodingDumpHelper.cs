@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Comfort.Core.Entity;
 
 namespace Comfort.Core.Kw1281;
 

@@ -1,5 +1,3 @@
-using Comfort.Core.Entity;
-
 namespace Comfort.Core.Kw1281;
 
 /// <summary>Копии одного байта в одном сегменте (дамп файлом / блок DUMPED_1C0).</summary>

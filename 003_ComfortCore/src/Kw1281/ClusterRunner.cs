@@ -1,7 +1,4 @@
 using System.Text;
-using BitFab.KW1281;
-using BitFab.KW1281.Comm;
-using BitFab.KW1281.Protocol;
 using BitFab.KW1281Test.Cluster;
 using Comfort.Core.Settings;
 

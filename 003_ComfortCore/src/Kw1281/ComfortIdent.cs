@@ -10,7 +10,7 @@ public sealed record ComfortIdent(
     string Coding,
     string WorkshopCode,
     IReadOnlyList<string> IdentLines,
-    CcmModuleFamily Family)
+    CcmFamily Family)
 {
     /// <summary>
     /// An identity counts as present only when a part number was parsed; the other fields can be
@@ -20,8 +20,8 @@ public sealed record ComfortIdent(
 
     public string FamilyText => Family switch
     {
-        CcmModuleFamily.Ccm1C0 => "1C0",
-        CcmModuleFamily.Ccm1J0 => "1J0",
+        CcmFamily.CCM_1C0 => "1C0",
+        CcmFamily.CCM_1J0 => "1J0",
         _ => "",
     };
 
@@ -29,5 +29,5 @@ public sealed record ComfortIdent(
     /// Shared sentinel value with an Unknown family and empty text everywhere.
     /// </summary>
     public static readonly ComfortIdent Empty = new(
-        "", "", "", "", "", "", "", "", Array.Empty<string>(), CcmModuleFamily.Unknown);
+        "", "", "", "", "", "", "", "", Array.Empty<string>(), CcmFamily.Unknown);
 }

@@ -61,13 +61,13 @@ public static class ComfortIdentParser
         return new ComfortIdent(partNo, addr, comp, variant, rev, rawIdent, coding, ws, lines, family);
     }
 
-    public static CcmModuleFamily DetectFamily(string? partNo)
+    public static CcmFamily DetectFamily(string? partNo)
     {
         // The prefix test ignores case and leading whitespace.
         var p = (partNo ?? "").Trim().ToUpperInvariant();
-        if (p.StartsWith("1C0", StringComparison.Ordinal)) return CcmModuleFamily.Ccm1C0;
-        if (p.StartsWith("1J0", StringComparison.Ordinal)) return CcmModuleFamily.Ccm1J0;
-        return CcmModuleFamily.Unknown;
+        if (p.StartsWith("1C0", StringComparison.Ordinal)) return CcmFamily.CCM_1C0;
+        if (p.StartsWith("1J0", StringComparison.Ordinal)) return CcmFamily.CCM_1J0;
+        return CcmFamily.Unknown;
     }
 
     /// <summary>123456789 -> 123 456 789 (display only)</summary>

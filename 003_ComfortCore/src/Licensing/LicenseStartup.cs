@@ -72,7 +72,7 @@ public static class LicenseStartup
                 LicenseNoticeKind.Expired,
                 "Лицензия истекла",
                 "Срок действия лицензии истёк.\n\nПрограмма будет запущена в ограниченном режиме.",
-                ShutdownAfter: false);
+                IsError: false);
         }
 
         // ── 6. Всё в порядке — тихий запуск ─────────────────────────────────
@@ -272,7 +272,7 @@ public static class LicenseStartup
                     LicenseNoticeKind.Revoked,
                     "Лицензия отозвана",
                     "Лицензия отозвана администратором.\n\nПрограмма будет запущена в ограниченном режиме.",
-                    ShutdownAfter: false);
+                    IsError: false);
             }
 
             case LicenseServerStatus.Suspended:
@@ -283,7 +283,7 @@ public static class LicenseStartup
                     LicenseNoticeKind.Suspended,
                     "Лицензия приостановлена",
                     "Лицензия приостановлена.\n\nОбнаружена смена оборудования. Обратитесь к администратору.\n\nПрограмма будет запущена в ограниченном режиме.",
-                    ShutdownAfter: false);
+                    IsError: false);
             }
 
             case LicenseServerStatus.Banned:
@@ -294,7 +294,7 @@ public static class LicenseStartup
                     LicenseNoticeKind.Banned,
                     "Лицензия заблокирована",
                     $"Лицензия заблокирована.\n\n{serverResult.Message}\n\nПрограмма будет запущена в ограниченном режиме.",
-                    ShutdownAfter: true);
+                    IsError: true);
             }
 
             case LicenseServerStatus.LaunchesExceeded:
@@ -305,7 +305,7 @@ public static class LicenseStartup
                     LicenseNoticeKind.LaunchesExceeded,
                     "Лимит запусков исчерпан",
                     "Превышен лимит запусков лицензии.\n\nОбратитесь к администратору.\n\nПрограмма будет запущена в ограниченном режиме.",
-                    ShutdownAfter: true);
+                    IsError: true);
             }
 
             default:

@@ -59,18 +59,3 @@ internal static class UpdateConfig
             ? "/Comfort/version-debug.json"
             : "/Comfort/version.json");
 }
-
-public sealed class UpdateInfo
-{
-    [JsonPropertyName("version")]
-    public string Version { get; set; } = "";
-
-    [JsonPropertyName("url")]
-    public string Url { get; set; } = "";
-
-    [JsonPropertyName("notes")]
-    public string Notes { get; set; } = "";
-
-    [JsonPropertyName("date")]
-    public string Date { get; set; } = "";
-}

@@ -1,4 +1,4 @@
-namespace Comfort.Modules.Cluster.Windows
+namespace Comfort.Core.Patches
 {
     /// <summary>
     /// Готовые патчи приборки (NeedleSweep + LED staging).

@@ -1,11 +1,5 @@
 namespace Comfort.Core.Licensing
 {
-    public enum LicenseKind
-    {
-        Standard,
-        Demo
-    }
-
     /// <summary>
     /// Valid comes last. Every other value names the specific reason the license was rejected.
     /// </summary>

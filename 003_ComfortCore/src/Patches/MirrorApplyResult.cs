@@ -1,4 +1,4 @@
-namespace Comfort.Modules.Comfort.Windows.Patch
+namespace Comfort.Core.Patches
 {
     public enum MirrorApplyState
     {

@@ -1,4 +1,4 @@
-namespace Comfort.Modules.Comfort.Windows.Patch
+namespace Comfort.Core.Patches
 {
     /// <summary>
     /// Состояние сканирования: отличаем "дверь не отвечает" от "сигнатура не найдена".

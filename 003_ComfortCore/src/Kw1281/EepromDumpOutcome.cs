@@ -1,0 +1,9 @@
+namespace Comfort.Core.Kw1281;
+
+public enum EepromDumpOutcome
+{
+    Ok,
+    BadAddress,
+    FileNotCreated,
+    Failed
+}

@@ -1,0 +1,9 @@
+namespace Comfort.Core.Patches;
+
+public enum PatchActiveStatus
+{
+    Unknown,
+    NotActive,
+    Active,
+    Incompatible
+}

@@ -1,0 +1,15 @@
+// Stand-in for the outside KW1281 library (BitFab.KW1281Test): only the members the project calls.
+namespace BitFab.KW1281Test.Interface;
+
+public enum UsbCableDriver { NotFound, None, WinUsb, RossTech, Other }
+
+public sealed record UsbCableInfo(UsbCableDriver Driver, string Service);
+
+public static class UsbCableLocator
+{
+    public static IReadOnlyList<int> RossTechProductIds { get; } = [0xFA24, 0xFA44, 0xFA46];
+
+    public static UsbCableInfo FindRossTechCable(string serial) => throw new NotImplementedException();
+
+    public static bool IsRossTechLibraryAvailable() => throw new NotImplementedException();
+}
