@@ -1,0 +1,71 @@
+using Comfort.Core.Profiles;
+
+namespace Comfort.Core.Tests;
+
+public class ProfilesTests : IDisposable
+{
+    private readonly string _savedDir = ProfilesStore.ProfilesDir;
+
+    public ProfilesTests() => ProfilesStore.ProfilesDir = Directory.CreateTempSubdirectory("profiles-").FullName;
+
+    public void Dispose()
+    {
+        Directory.Delete(ProfilesStore.ProfilesDir, true);
+        ProfilesStore.ProfilesDir = _savedDir;
+    }
+
+    private static ProfileDumpScan Scan(bool? mirrorPatchApplied, Dictionary<string, int> mirrorPatchOriginal) => new(
+        MirrorFoldOriginal: new() { ["100"] = 0x01 },
+        MirrorFoldActivated: false,
+        SafeOriginal: new() { ["200"] = 0x02 },
+        SafeOffApplied: false,
+        MirrorPatchOriginal: mirrorPatchOriginal,
+        MirrorPatchApplied: mirrorPatchApplied,
+        WindowCloserActive: true,
+        CodingBytes: new() { [0] = 0x10 },
+        CodingAllSets: new() { [0] = [0x10, 0x10, -1] },
+        Report: "");
+
+    [Fact]
+    public void ScannedProfile_IsSavedAndLoadedBack()
+    {
+        var profile = new CarProfile { Name = "Golf IV", PartNo = "1C0959799C", Family = "1C0" };
+        ProfileDumpScanner.ApplyTo(profile, Scan(false, new() { ["8208"] = 0x55 }));
+        ProfilesStore.Save(profile);
+        File.WriteAllText(Path.Combine(ProfilesStore.ProfilesDir, "broken.json"), "{ not json");
+
+        var loaded = Assert.Single(ProfilesStore.LoadAll());
+
+        Assert.Equal((profile.Id, "Golf IV", "1C0959799C"), (loaded.Id, loaded.Name, loaded.PartNo));
+        Assert.Equal(0x10, loaded.CodingBytes[0]);
+        Assert.Equal(new[] { 0x10, 0x10, -1 }, loaded.CodingBytesAllSets[0]);
+        Assert.Equal(0x55, loaded.MirrorPatchOriginal["8208"]);
+        Assert.Equal((false, false, false, true),
+            (loaded.MirrorFoldActivated, loaded.SafeOffApplied, loaded.MirrorPatchApplied, loaded.WindowCloserActivated));
+    }
+
+    [Fact]
+    public void Rename_ReplacesTheOldFile()
+    {
+        var profile = new CarProfile { Name = "Old" };
+        ProfilesStore.Save(profile);
+        profile.Name = "New";
+        ProfilesStore.Save(profile);
+
+        Assert.Equal("New", Assert.Single(ProfilesStore.LoadAll()).Name);
+        Assert.Single(Directory.GetFiles(ProfilesStore.ProfilesDir));
+    }
+
+    [Fact]
+    public void MirrorPatchOriginals_AreKeptFromTheFirstUnpatchedScan()
+    {
+        var profile = new CarProfile();
+        ProfileDumpScanner.ApplyTo(profile, Scan(false, new() { ["8208"] = 0x55 }));
+        ProfileDumpScanner.ApplyTo(profile, Scan(false, new() { ["8208"] = 0x66 }));
+        // A scan that did not find the block keeps the stored state.
+        ProfileDumpScanner.ApplyTo(profile, Scan(null, new()));
+
+        Assert.Equal(0x55, profile.MirrorPatchOriginal["8208"]);
+        Assert.False(profile.MirrorPatchApplied);
+    }
+}
