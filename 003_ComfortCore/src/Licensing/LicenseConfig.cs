@@ -1,14 +1,20 @@
+using Comfort.Core.Settings;
+
 namespace Comfort.Core.Licensing
 {
     internal static class LicenseConfig
     {
+        private const string DefaultServerBase = "http://203.0.113.10:8766";
+
         /// <summary>
         /// All three license endpoints derive from this base, so changing it moves every one of
-        /// them.
+        /// them. The LicenseServerUrl setting replaces the default address.
         /// </summary>
-        private const string ServerBase = "http://203.0.113.10:8766";
-        public const string LicenseCheckUrl = ServerBase + "/license/check";
-        public const string LicenseReportUrl = ServerBase + "/license/report";
-        public const string LicenseFetchUrl = ServerBase + "/license/fetch";
+        private static string ServerBase => string.IsNullOrWhiteSpace(SettingsStore.Current.LicenseServerUrl)
+            ? DefaultServerBase
+            : SettingsStore.Current.LicenseServerUrl.TrimEnd('/');
+        public static string LicenseCheckUrl => ServerBase + "/license/check";
+        public static string LicenseReportUrl => ServerBase + "/license/report";
+        public static string LicenseFetchUrl => ServerBase + "/license/fetch";
     }
 }

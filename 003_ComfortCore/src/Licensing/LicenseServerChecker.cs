@@ -44,11 +44,11 @@ public static class LicenseServerChecker
             var lk    = ComputeSha256(licenseCode.Trim());
             var body  = JsonSerializer.Serialize(new { license_id = licenseId, machine_hash = machineHash, license_key = lk, launches_local = launchesLocal });
             var content = new StringContent(body, Encoding.UTF8, "application/json");
-            var resp  = await Http.PostAsync("http://203.0.113.10:8766/license/check", content);
+            var resp  = await Http.PostAsync(LicenseConfig.LicenseCheckUrl, content);
             if (!resp.IsSuccessStatusCode)
             {
                 AppTraceLogger.Trace("LICENSE_SERVER", "Server answered HTTP {0} ({1}). Treating as offline.",
-                    (int)resp.StatusCode, "http://203.0.113.10:8766/license/check");
+                    (int)resp.StatusCode, LicenseConfig.LicenseCheckUrl);
                 LastResult = null;
                 return null;
             }
@@ -71,7 +71,7 @@ public static class LicenseServerChecker
         {
             var body    = JsonSerializer.Serialize(new { machine_hash = machineHash, license_id = licenseId ?? "", reason });
             var content = new StringContent(body, Encoding.UTF8, "application/json");
-            await Http.PostAsync("http://203.0.113.10:8766/license/report", content).ConfigureAwait(false);
+            await Http.PostAsync(LicenseConfig.LicenseReportUrl, content).ConfigureAwait(false);
         }
         catch { }
     }
@@ -80,7 +80,7 @@ public static class LicenseServerChecker
     {
         try
         {
-            var url  = "http://203.0.113.10:8766/license/fetch?machine_hash=" + Uri.EscapeDataString(machineHash);
+            var url  = LicenseConfig.LicenseFetchUrl + "?machine_hash=" + Uri.EscapeDataString(machineHash);
             var resp = await Http.GetAsync(url);
             if (!resp.IsSuccessStatusCode) return null;
             var json = await resp.Content.ReadAsStringAsync();

@@ -26,6 +26,12 @@ public sealed class AppSettings
     /// <summary>Тестовый канал обновлений: version-debug.json вместо version.json.</summary>
     public bool UseDebugUpdateChannel { get; set; }
 
+    /// <summary>Адрес сервера обновлений (например http://127.0.0.1:8765); null — адрес по умолчанию.</summary>
+    public string? UpdateServerUrl { get; set; }
+
+    /// <summary>Адрес сервера лицензий (например http://127.0.0.1:8766); null — адрес по умолчанию.</summary>
+    public string? LicenseServerUrl { get; set; }
+
     public bool MirrorPatchIgnoreCompatibility { get; set; }
     public string? RossTechLibraryPath { get; set; }
     public bool UseThirdPartyDrivers { get; set; }

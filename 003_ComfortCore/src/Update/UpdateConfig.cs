@@ -4,7 +4,12 @@ namespace Comfort.Core.Update;
 
 internal static class UpdateConfig
 {
-    public const string BaseUrl = "http://203.0.113.10:8765";
+    private const string DefaultBaseUrl = "http://203.0.113.10:8765";
+
+    /// <summary>Настройка UpdateServerUrl заменяет адрес по умолчанию.</summary>
+    public static string BaseUrl => string.IsNullOrWhiteSpace(SettingsStore.Current.UpdateServerUrl)
+        ? DefaultBaseUrl
+        : SettingsStore.Current.UpdateServerUrl.TrimEnd('/');
     public const int TimeoutSeconds = 5;
 
     public static string VersionUrl => SettingsStore.Current.UseDebugUpdateChannel
