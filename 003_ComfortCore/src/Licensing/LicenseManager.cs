@@ -59,6 +59,7 @@ public static class LicenseManager
             return Result(LicenseValidationStatus.InvalidFormat);
         var payload = envelope.Payload;
 
+        // A stored block and the clock rule hold whatever the code's signature says.
         if (!string.IsNullOrWhiteSpace(settings.LicenseBlockedUtc))
             return Result(settings.LicenseBlockedReason == ClockRollbackReason
                 ? LicenseValidationStatus.BlockedClockRollback
