@@ -51,8 +51,7 @@ public partial class MainWindow : Window
     private string? _forcedFamilyOverride;
 
     private bool _readingCcmDump;
-    private enum ModuleFamily { Unknown, CCM_1C0, CCM_1J0 }
-    private ModuleFamily _moduleFamily = ModuleFamily.Unknown;
+    private CcmFamily _moduleFamily = CcmFamily.Unknown;
 
 
     private bool _isDark = true;
@@ -332,8 +331,8 @@ public partial class MainWindow : Window
     private bool TryResolveFamilyForWindow(string windowTitle, out string? detectedFamily, out string? forcedFamilyOverride, out string? familyToUse)
     {
         detectedFamily =
-            _moduleFamily == ModuleFamily.CCM_1C0 ? "1C0" :
-            _moduleFamily == ModuleFamily.CCM_1J0 ? "1J0" :
+            _moduleFamily == CcmFamily.CCM_1C0 ? "1C0" :
+            _moduleFamily == CcmFamily.CCM_1J0 ? "1J0" :
             "";
 
         forcedFamilyOverride = AskFamilyOverrideIfDebug(detectedFamily, windowTitle);
@@ -897,7 +896,7 @@ public partial class MainWindow : Window
         byte[] rawDump;
         try
         {
-            dump = CcmCodingDumpHelper.LoadFromFile(dialog.FileName, familyToUse, allowMirrorMismatch: false);
+            dump = CcmCodingDumpHelper.LoadFromFile(dialog.FileName, familyToUse, allowFullDump: false);
             // The raw bytes are read separately from the parsed dump. The raw file is what gets
             // loaded, as it stands, at the family's coding start.
             rawDump = File.ReadAllBytes(dialog.FileName);
@@ -1083,8 +1082,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Загружает признак debug режима из настроек.
-    /// Сначала пытается прочитать AppSettings.DebugEnabled (через reflection,
-    /// чтобы проект собирался даже до добавления свойства в AppSettings).
+    /// Сначала пытается прочитать AppSettings.DebugEnabled (через reflection).
     /// Если свойства нет — пробует Application.Current.Properties["DebugEnabled"].
     /// При любой ошибке — false.
     /// </summary>
@@ -1224,8 +1222,8 @@ public partial class MainWindow : Window
     {
         return _moduleFamily switch
         {
-            ModuleFamily.CCM_1C0 => "1C0",
-            ModuleFamily.CCM_1J0 => "1J0",
+            CcmFamily.CCM_1C0 => "1C0",
+            CcmFamily.CCM_1J0 => "1J0",
             _ => ""
         };
     }
@@ -1608,8 +1606,8 @@ public partial class MainWindow : Window
             variant = (_ecuVariant + " " + _ecuRevision).Trim();
         InfoVariantText.Text = string.Format(loc.T("ident.variant.value"), variant);
 
-        string fam = _moduleFamily == ModuleFamily.CCM_1C0 ? "1C0" :
-                     _moduleFamily == ModuleFamily.CCM_1J0 ? "1J0" : "—";
+        string fam = _moduleFamily == CcmFamily.CCM_1C0 ? "1C0" :
+                     _moduleFamily == CcmFamily.CCM_1J0 ? "1J0" : "—";
         InfoFamilyText.Text = string.Format(loc.T("ident.family.value"), fam);
 
         InfoCodingText.Text = string.Format(loc.T("ident.coding.value"), string.IsNullOrWhiteSpace(_ecuCoding) ? "—" : _ecuCoding);
@@ -1632,12 +1630,7 @@ public partial class MainWindow : Window
         // The list is copied, so later parses do not share the parser's collection.
         _identLines = parsed.IdentLines.ToList();
 
-        _moduleFamily = parsed.Family switch
-        {
-            Comfort.Core.Kw1281.CcmModuleFamily.Ccm1C0 => ModuleFamily.CCM_1C0,
-            Comfort.Core.Kw1281.CcmModuleFamily.Ccm1J0 => ModuleFamily.CCM_1J0,
-            _ => ModuleFamily.Unknown
-        };
+        _moduleFamily = parsed.Family;
 
         _identSummary = BuildIdentSummary();
     }
@@ -1689,10 +1682,10 @@ public partial class MainWindow : Window
             return LocalizationManager.Instance.T("status.ident.none");
 
         // Family добавим в связку только если уже определили
-        if (_moduleFamily != ModuleFamily.Unknown)
+        if (_moduleFamily != CcmFamily.Unknown)
         {
             // Unknown is excluded above, so any family other than 1C0 here is 1J0.
-            string fam = _moduleFamily == ModuleFamily.CCM_1C0 ? "1C0" : "1J0";
+            string fam = _moduleFamily == CcmFamily.CCM_1C0 ? "1C0" : "1J0";
             lines.Add("Family: " + fam);
         }
 

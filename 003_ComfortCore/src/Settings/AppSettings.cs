@@ -21,6 +21,8 @@ public sealed class AppSettings
     public int EepromWriteChunkSizeBytes { get; set; } = 8;
     public bool FastEepromRead { get; set; } = true;
 
+    public bool DebugEnabled { get; set; }
+
     public bool AutoUpdate { get; set; }
 
     /// <summary>Тестовый канал обновлений: version-debug.json вместо version.json.</summary>

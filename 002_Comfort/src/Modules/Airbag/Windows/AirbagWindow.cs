@@ -230,7 +230,7 @@ public partial class AirbagWindow : Window
 
     private void Language_Click(object sender, RoutedEventArgs e)
     {
-        var picker = new Comfort.Windows.LanguagePickerWindow(LocalizationManager.Instance.CurrentLanguageCode)
+        var picker = new global::Comfort.Windows.LanguagePickerWindow(LocalizationManager.Instance.CurrentLanguageCode)
         {
             Owner = this
         };
@@ -260,7 +260,7 @@ public partial class AirbagWindow : Window
 
     private void AdvancedSettings_Click(object sender, RoutedEventArgs e)
     {
-        var dlg = new Comfort.Windows.AdvancedSettingsWindow
+        var dlg = new global::Comfort.Windows.AdvancedSettingsWindow
         {
             Owner = this
         };
@@ -324,25 +324,25 @@ public partial class AirbagWindow : Window
     {
         try
         {
-            var info = await Comfort.Core.Update.UpdateChecker.CheckAsync();
+            var info = await global::Comfort.Core.Update.UpdateChecker.CheckAsync();
             if (info == null) return;
-            Comfort.Core.Update.UpdateManager.SetAvailableUpdate(info);
+            global::Comfort.Core.Update.UpdateManager.SetAvailableUpdate(info);
 
             // The update button and the progress and download handlers are wired only when the
             // hidden feature is unlocked. The banner below is shown in every case.
-            if (Comfort.Core.Settings.HiddenFeatureAccess.IsUnlocked(Comfort.Core.Settings.SettingsStore.Current))
+            if (global::Comfort.Core.Settings.HiddenFeatureAccess.IsUnlocked(global::Comfort.Core.Settings.SettingsStore.Current))
             {
-                string btnLabel = Comfort.Core.Update.UpdateManager.IsReadyToInstall
+                string btnLabel = global::Comfort.Core.Update.UpdateManager.IsReadyToInstall
                     ? L("update.installLabel", "⬆ Установить")
                     : L("update.updateLabel", "⬆ Обновление");
                 UpdateAvailableBtn.Content = btnLabel + " " + info.Version;
                 UpdateAvailableBtn.Visibility = Visibility.Visible;
 
-                Comfort.Core.Update.UpdateManager.ProgressChanged         += OnUpdateProgress;
-                Comfort.Core.Update.UpdateManager.DownloadCompleted       += OnUpdateDownloadCompleted;
+                global::Comfort.Core.Update.UpdateManager.ProgressChanged         += OnUpdateProgress;
+                global::Comfort.Core.Update.UpdateManager.DownloadCompleted       += OnUpdateDownloadCompleted;
 
-                if (Comfort.Core.Settings.SettingsStore.Current.AutoUpdate)
-                    Comfort.Core.Update.UpdateManager.StartDownloadInBackground(info);
+                if (global::Comfort.Core.Settings.SettingsStore.Current.AutoUpdate)
+                    global::Comfort.Core.Update.UpdateManager.StartDownloadInBackground(info);
             }
 
             UpdateBannerText.Text = string.Format(L("update.banner", "Доступно обновление {0}"), info.Version);
@@ -374,21 +374,21 @@ public partial class AirbagWindow : Window
         // while AutoUpdate is on.
         Dispatcher.InvokeAsync(() =>
         {
-            var ver = Comfort.Core.Update.UpdateManager.AvailableUpdate?.Version ?? "";
+            var ver = global::Comfort.Core.Update.UpdateManager.AvailableUpdate?.Version ?? "";
             UpdateAvailableBtn.Content = string.Format(L("update.installBtn", "⬆ Установить {0}"), ver);
             // Install on exit if auto-update is enabled
-            if (Comfort.Core.Settings.SettingsStore.Current.AutoUpdate)
-                Comfort.Core.Update.UpdateManager.DeferInstallOnExit();
+            if (global::Comfort.Core.Settings.SettingsStore.Current.AutoUpdate)
+                global::Comfort.Core.Update.UpdateManager.DeferInstallOnExit();
         });
     }
 
     private void UpdateAvailableBtn_Click(object sender, RoutedEventArgs e)
     {
-        var info = Comfort.Core.Update.UpdateManager.AvailableUpdate;
+        var info = global::Comfort.Core.Update.UpdateManager.AvailableUpdate;
         if (info == null) return;
-        var win = new Comfort.Windows.UpdateWindow(info) { Owner = this };
+        var win = new global::Comfort.Windows.UpdateWindow(info) { Owner = this };
         win.ShowDialog();
-        if (Comfort.Core.Update.UpdateManager.IsReadyToInstall)
+        if (global::Comfort.Core.Update.UpdateManager.IsReadyToInstall)
             UpdateAvailableBtn.Content = string.Format(L("update.installBtn", "⬆ Установить {0}"), info.Version);
     }
 
@@ -437,10 +437,10 @@ public partial class AirbagWindow : Window
 
         return _currentCrashDataStatus switch
         {
-            AirbagCrashDataStatus.None => L("airbag.value.crash_none", "No crash data detected."),
-            AirbagCrashDataStatus.Detected when !string.IsNullOrWhiteSpace(_currentCrashDataStatusDetail) =>
+            AirbagCrashDataStatus.NoCrashData => L("airbag.value.crash_none", "No crash data detected."),
+            AirbagCrashDataStatus.CrashDataStored when !string.IsNullOrWhiteSpace(_currentCrashDataStatusDetail) =>
                 string.Format(L("airbag.value.crash_detected_code", "Crash data detected ({0})."), _currentCrashDataStatusDetail),
-            AirbagCrashDataStatus.Detected => L("airbag.value.crash_detected", "Crash data detected."),
+            AirbagCrashDataStatus.CrashDataStored => L("airbag.value.crash_detected", "Crash data detected."),
             _ => !string.IsNullOrWhiteSpace(_currentCrashDataStatusDetail) ? _currentCrashDataStatusDetail! : L("airbag.value.crash_unknown", "Unknown.")
         };
     }
@@ -505,8 +505,8 @@ public partial class AirbagWindow : Window
 
         ControllerTypeValueTextBlock.Text = _currentIdent?.Kind switch
         {
-            AirbagDumpKind.AirbagVw51 => "AIRBAG VW51",
-            AirbagDumpKind.AirbagVw61 => "AIRBAG VW61",
+            AirbagDumpKind.VW51 => "AIRBAG VW51",
+            AirbagDumpKind.VW61 => "AIRBAG VW61",
             _ => L("airbag.value.none", "-")
         };
         PartNumberValueTextBlock.Text = !string.IsNullOrWhiteSpace(_currentIdent?.PartNumber)
@@ -591,7 +591,7 @@ public partial class AirbagWindow : Window
         try
         {
             var editor = AirbagPresenter.BuildEquipmentEditor(_currentIdent, _equipmentBlock, _currentDumpBytes, L);
-            if (editor.Mode == AirbagEquipmentMode.CodingBased)
+            if (editor.Mode == AirbagEquipmentMode.CodingPresets)
             {
                 PresetComboBox.ItemsSource = editor.CodingPresets;
                 PresetComboBox.SelectedItem = editor.SelectedCodingPreset;
@@ -613,9 +613,9 @@ public partial class AirbagWindow : Window
             Byte1TextBox.Text = editor.Byte1?.ToString("X2") ?? string.Empty;
             Byte2TextBox.Text = editor.Byte2?.ToString("X2") ?? string.Empty;
             PresetDescriptionTextBlock.Text = editor.Description;
-            // Coding-based mode (and any mode other than DumpBased) leaves here, so UpdatePreview
+            // Coding-based mode (and any mode other than RawBlock) leaves here, so UpdatePreview
             // below is skipped. The finally block still clears _uiUpdating first.
-            if (editor.Mode != AirbagEquipmentMode.DumpBased)
+            if (editor.Mode != AirbagEquipmentMode.RawBlock)
                 return;
         }
         finally
@@ -785,7 +785,7 @@ public partial class AirbagWindow : Window
 
         if (!TryGetEditorCodingInfo(out var info, out var error) || info == null)
         {
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 error ?? L("airbag.coding.invalid", "Invalid coding values."),
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,
@@ -854,7 +854,7 @@ public partial class AirbagWindow : Window
 
     private void WriteToActionLog(string area, string message)
     {
-        Comfort.Core.Diagnostics.ActionLogFile.AppendEntry(_logsDir, area, message);
+        global::Comfort.Core.Diagnostics.ActionLogFile.AppendEntry(_logsDir, area, message);
     }
 
     private async Task<AirbagIdentInfo?> IdentifyControllerAsync()
@@ -870,7 +870,7 @@ public partial class AirbagWindow : Window
         {
             // Standard error is preferred. Standard output is used when stderr is empty.
             var errText = !string.IsNullOrWhiteSpace(result.StdErr) ? result.StdErr.Trim() : result.StdOut.Trim();
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 string.Format(L("airbagdump.ident.failed.body", "Failed to identify the controller.\n\nCode: {0}\n\n{1}"), result.ExitCode, errText),
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,
@@ -883,7 +883,7 @@ public partial class AirbagWindow : Window
         var ident = AirbagDumpHelper.DetectAirbagIdent(result.StdOut, result.StdErr, L("airbagdump.ident.unknown", "Unknown ECU"));
         if (ident == null)
         {
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 L("airbagdump.ident.unsupported.body", "Unable to determine controller type. Only AIRBAG VW51 and AIRBAG VW61 are supported."),
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,
@@ -928,7 +928,7 @@ public partial class AirbagWindow : Window
             if (result.ExitCode != 0)
             {
                 var details = !string.IsNullOrWhiteSpace(result.StdErr) ? result.StdErr.Trim() : result.StdOut.Trim();
-                Comfort.UI.ThemedMessageBox.Show(this,
+                global::Comfort.UI.ThemedMessageBox.Show(this,
                     string.Format(L("airbagdump.read.failed.body", "Failed to read dump.\n\nCode: {0}\n\n{1}"), result.ExitCode, details),
                     L("airbagdump.error.title", "Airbag Error"),
                     MessageBoxButton.OK,
@@ -938,7 +938,7 @@ public partial class AirbagWindow : Window
 
             if (!File.Exists(dumpPath))
             {
-                Comfort.UI.ThemedMessageBox.Show(this,
+                global::Comfort.UI.ThemedMessageBox.Show(this,
                     L("airbagdump.read.noFile.body", "The dump file was not created."),
                     L("airbagdump.error.title", "Airbag Error"),
                     MessageBoxButton.OK,
@@ -956,7 +956,7 @@ public partial class AirbagWindow : Window
         catch (Exception ex)
         {
             Log("Read dump exception: " + ex);
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 ex.Message,
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,
@@ -998,7 +998,7 @@ public partial class AirbagWindow : Window
             var ident = AirbagDumpHelper.CreateInfoFromDumpLength(bytes.Length, Path.GetFileNameWithoutExtension(dialog.FileName));
             if (ident == null)
             {
-                Comfort.UI.ThemedMessageBox.Show(this,
+                global::Comfort.UI.ThemedMessageBox.Show(this,
                     string.Format(L("airbag.load.unsupported_size", "Unsupported dump size: {0} bytes."), bytes.Length),
                     L("airbagdump.error.title", "Airbag Error"),
                     MessageBoxButton.OK,
@@ -1012,7 +1012,7 @@ public partial class AirbagWindow : Window
         catch (Exception ex)
         {
             Log("Load dump exception: " + ex);
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 ex.Message,
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,
@@ -1053,7 +1053,7 @@ public partial class AirbagWindow : Window
         catch (Exception ex)
         {
             Log("Save dump exception: " + ex);
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 ex.Message,
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,
@@ -1078,7 +1078,7 @@ public partial class AirbagWindow : Window
             // other kind is rejected before anything is sent.
             if (_currentDumpBytes.Length != info.DumpSizeBytes)
             {
-                Comfort.UI.ThemedMessageBox.Show(this,
+                global::Comfort.UI.ThemedMessageBox.Show(this,
                     string.Format(
                         L("airbagdump.write.sizeMismatch.body", "The selected dump size ({0}) does not match the controller type ({1})."),
                         _currentDumpBytes.Length,
@@ -1089,7 +1089,7 @@ public partial class AirbagWindow : Window
                 return;
             }
 
-            var result = Comfort.UI.ThemedMessageBox.Show(this,
+            var result = global::Comfort.UI.ThemedMessageBox.Show(this,
                 string.Format(
                     L("airbagdump.write.confirm.body", "Write the loaded dump to controller {0}?\n\nDump size: {1} bytes."),
                     info.EcuDisplayLine,
@@ -1114,7 +1114,7 @@ public partial class AirbagWindow : Window
             if (writeResult.ExitCode != 0)
             {
                 var details = !string.IsNullOrWhiteSpace(writeResult.StdErr) ? writeResult.StdErr.Trim() : writeResult.StdOut.Trim();
-                Comfort.UI.ThemedMessageBox.Show(this,
+                global::Comfort.UI.ThemedMessageBox.Show(this,
                     string.Format(L("airbagdump.write.failed.body", "Failed to write dump.\n\nCode: {0}\n\n{1}"), writeResult.ExitCode, details),
                     L("airbagdump.error.title", "Airbag Error"),
                     MessageBoxButton.OK,
@@ -1129,7 +1129,7 @@ public partial class AirbagWindow : Window
         catch (Exception ex)
         {
             Log("Write dump exception: " + ex);
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 ex.Message,
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,
@@ -1149,7 +1149,7 @@ public partial class AirbagWindow : Window
         ResolveConnectionSettings();
 
         // The user must confirm before the clear command is sent.
-        var result = Comfort.UI.ThemedMessageBox.Show(this,
+        var result = global::Comfort.UI.ThemedMessageBox.Show(this,
             L("clearcrash.confirm.body", "Run ClearCrashData for controller 15?"),
             L("clearcrash.confirm.title", "Confirmation"),
             MessageBoxButton.YesNo,
@@ -1175,7 +1175,7 @@ public partial class AirbagWindow : Window
 
             if (failure != null)
             {
-                Comfort.UI.ThemedMessageBox.Show(this,
+                global::Comfort.UI.ThemedMessageBox.Show(this,
                     failure,
                     L("clearcrash.error.title", "Error"),
                     MessageBoxButton.OK,
@@ -1191,7 +1191,7 @@ public partial class AirbagWindow : Window
         catch (Exception ex)
         {
             Log("ClearCrashData exception: " + ex);
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 ex.Message,
                 L("clearcrash.error.title", "Error"),
                 MessageBoxButton.OK,
@@ -1296,7 +1296,7 @@ public partial class AirbagWindow : Window
         {
             if (!TryGetEditorCodingInfo(out var info, out var error) || info == null)
             {
-                Comfort.UI.ThemedMessageBox.Show(this,
+                global::Comfort.UI.ThemedMessageBox.Show(this,
                     error ?? L("airbag.coding.invalid", "Invalid coding values."),
                     L("airbagdump.error.title", "Airbag Error"),
                     MessageBoxButton.OK,
@@ -1319,7 +1319,7 @@ public partial class AirbagWindow : Window
 
         if (_equipmentBlock == null)
         {
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 L("airbag.equipment.not_found", "Equipment block not found in the current dump."),
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,
@@ -1331,7 +1331,7 @@ public partial class AirbagWindow : Window
             !AirbagDumpHelper.TryParseHexByte(Byte1TextBox.Text, out var b1) ||
             !AirbagDumpHelper.TryParseHexByte(Byte2TextBox.Text, out var b2))
         {
-            Comfort.UI.ThemedMessageBox.Show(this,
+            global::Comfort.UI.ThemedMessageBox.Show(this,
                 L("airbag.value.invalid_hex", "Enter valid HEX bytes."),
                 L("airbagdump.error.title", "Airbag Error"),
                 MessageBoxButton.OK,

@@ -72,7 +72,7 @@ namespace Comfort.Modules.Cluster.Windows
             ApplyButton.IsEnabled = (_shiftConfirmed || _warningConfirmed) && !_busy;
         }
 
-        private static string L(string key, string fallback) => Comfort.Core.Localization.LocalizationManager.Instance.T(key, fallback).Replace("\\r\\n", "\r\n").Replace("\\n", Environment.NewLine);
+        private static string L(string key, string fallback) => global::Comfort.Core.Localization.LocalizationManager.Instance.T(key, fallback).Replace("\\r\\n", "\r\n").Replace("\\n", Environment.NewLine);
 
         private void ApplyTexts()
         {

@@ -68,7 +68,7 @@ public partial class ClusterRpmCurveWindow : Window
     /// front of the new line.
     /// </summary>
     private static string L(string key, string fallback)
-        => Comfort.Core.Localization.LocalizationManager.Instance.T(key, fallback)
+        => global::Comfort.Core.Localization.LocalizationManager.Instance.T(key, fallback)
             .Replace("\\r\\n", "\r\n").Replace("\\n", Environment.NewLine);
 
     private void ApplyTexts()
@@ -236,7 +236,7 @@ public partial class ClusterRpmCurveWindow : Window
 
         LoadValuesIntoBoxes();
         RedrawCurve();
-        Comfort.UI.ThemedMessageBox.Show(this,
+        global::Comfort.UI.ThemedMessageBox.Show(this,
             L("cluster.rpmcurve.order_warning",
                 "Each point must be equal to or higher than the previous one - adjusted automatically."),
             Title, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -172,7 +172,7 @@ public partial class ComfortWindow : Window
     private void ApplyMirrorPatchUiRules()
     {
         MirrorSecurityFoldCard.Visibility = Visibility.Collapsed;
-        if (_family != CcmFamily.Ccm1C0 && !IsDebugMode)
+        if (_family != CcmFamily.CCM_1C0 && !IsDebugMode)
         {
             Log("Mirror security-fold patch hidden: family=" + FamilyText() + " (1C0 only).");
         }
@@ -195,14 +195,14 @@ public partial class ComfortWindow : Window
             return;
         }
 
-        if (_family != CcmFamily.Ccm1C0 && !IsDebugMode)
+        if (_family != CcmFamily.CCM_1C0 && !IsDebugMode)
         {
             return;
         }
 
         // Outside debug mode an absent driver door is final: the window is marked as probed so it
         // does not try again.
-        if (!IsDebugMode && !CcmDoorModules.MayBePresent(DoorModules, CcmCodingUnit.DriverDoor))
+        if (!IsDebugMode && !CcmDoorModules.MayBePresent(DoorModules, CcmCodingUnit.DoorFrontLeft))
         {
             Log("Mirror security-fold probe skipped: the driver door module (42) is not installed (comfort module identification).");
             _mirrorPatchProbed = true;
@@ -361,7 +361,7 @@ public partial class ComfortWindow : Window
                 return;
             }
 
-            PatchApplyResult result = await MirrorPatch.ApplyAsync(
+            MirrorApplyState result = await MirrorPatch.ApplyAsync(
                 _mirrorPatchCodeAddress.Value,
                 step => SetStatus(MirrorPatchPresenter.StepText(step, L), null, true));
 
@@ -683,7 +683,7 @@ public partial class ComfortWindow : Window
         CodingBitRef bitRef = default;
         // Tags have the form "B<byte>:<bit>" with an optional ":inv", for example "B3:3:inv".
         // Untagged or unparsable boxes change nothing.
-        if (!CodingBitTags.TryParse(tag, ref bitRef))
+        if (!CodingBitTags.TryParse(tag, out bitRef))
         {
             return;
         }
@@ -886,7 +886,7 @@ public partial class ComfortWindow : Window
         // are not in the visual tree.
         foreach (CheckBox checkBox in FindLogicalChildren<CheckBox>(this))
         {
-            if (checkBox.Tag is string tag && CodingBitTags.TryParse(tag, ref bitRef) && bitRef.ByteIndex == byteIndex)
+            if (checkBox.Tag is string tag && CodingBitTags.TryParse(tag, out bitRef) && bitRef.ByteIndex == byteIndex)
             {
                 bool value = CodingBitTags.GetBit(GetShadowByte(bitRef.ByteIndex), bitRef.Bit);
                 checkBox.IsChecked = bitRef.Inverted ? !value : value;
@@ -1442,10 +1442,10 @@ public partial class ComfortWindow : Window
         bool supported = MirrorFoldHelper.IsSupportedFamily(family);
         MirrorFoldFamilyText.Text = supported ? family : L("comfort.other.fold_mirrors.family_unknown", "Unknown / unsupported");
         // A door skipped as not installed shows that instead of a stale or empty status.
-        MirrorFoldDriverStatusText.Text = _mirrorFoldSkippedDoors.Contains(CcmCodingUnit.DriverDoor)
+        MirrorFoldDriverStatusText.Text = _mirrorFoldSkippedDoors.Contains(CcmCodingUnit.DoorFrontLeft)
             ? L("comfort.other.fold_mirrors.door_absent", "Door module not installed.")
             : FormatMirrorFoldStatus(_mirrorFoldDriverStatus);
-        MirrorFoldPassengerStatusText.Text = _mirrorFoldSkippedDoors.Contains(CcmCodingUnit.PassengerDoor)
+        MirrorFoldPassengerStatusText.Text = _mirrorFoldSkippedDoors.Contains(CcmCodingUnit.DoorFrontRight)
             ? L("comfort.other.fold_mirrors.door_absent", "Door module not installed.")
             : FormatMirrorFoldStatus(_mirrorFoldPassengerStatus);
 
@@ -1775,7 +1775,7 @@ public partial class ComfortWindow : Window
         foreach (MirrorFoldProfile profile in profiles)
         {
             // Any side key other than "passenger" is treated as the driver door.
-            CcmCodingUnit door = profile.SideKey == "passenger" ? CcmCodingUnit.PassengerDoor : CcmCodingUnit.DriverDoor;
+            CcmCodingUnit door = profile.SideKey == "passenger" ? CcmCodingUnit.DoorFrontRight : CcmCodingUnit.DoorFrontLeft;
             if (!CcmDoorModules.MayBePresent(DoorModules, door))
             {
                 _mirrorFoldSkippedDoors.Add(door);

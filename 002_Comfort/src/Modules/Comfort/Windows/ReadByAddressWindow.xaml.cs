@@ -92,10 +92,10 @@ namespace Comfort.Modules.Comfort.Windows
         {
             ControllerOptions.Clear();
             ControllerOptions.Add(LocalizationManager.Instance.T("readByAddress.controller46"));
-            AddDoorOption(CcmCodingUnit.FrontLeftDoor, LocalizationManager.Instance.T("readByAddress.controller42"));
-            AddDoorOption(CcmCodingUnit.FrontRightDoor, LocalizationManager.Instance.T("readByAddress.controller52"));
-            AddDoorOption(CcmCodingUnit.RearLeftDoor, LocalizationManager.Instance.T("readByAddress.controller62"));
-            AddDoorOption(CcmCodingUnit.RearRightDoor, LocalizationManager.Instance.T("readByAddress.controller72"));
+            AddDoorOption(CcmCodingUnit.DoorFrontLeft, LocalizationManager.Instance.T("readByAddress.controller42"));
+            AddDoorOption(CcmCodingUnit.DoorFrontRight, LocalizationManager.Instance.T("readByAddress.controller52"));
+            AddDoorOption(CcmCodingUnit.DoorRearLeft, LocalizationManager.Instance.T("readByAddress.controller62"));
+            AddDoorOption(CcmCodingUnit.DoorRearRight, LocalizationManager.Instance.T("readByAddress.controller72"));
         }
 
         private void AddDoorOption(CcmCodingUnit door, string label)

@@ -161,7 +161,7 @@ public partial class EasyCcmWindow
         _units.SetIdentifiedDoors(CcmDoorModules.PresentDoors(doorModules));
 
         // The comfort module is shown by default.
-        SwitchToUnit(CcmCodingUnit.ComfortSpecificFunctions);
+        SwitchToUnit(CcmCodingUnit.Comfort);
 
         Log($"EasyCcmWindow ctor, revision='{_units.RevisionText}', partNo='{partNo ?? ""}', debug={_debugMode}, override={_forcedFamilyOverride ?? "AUTO"}, logsDir='{_logsDir}', autoRead={_autoReadEeprom}");
 
@@ -173,7 +173,7 @@ public partial class EasyCcmWindow
                 $"{ownCoding.Layout.ByteCount} bytes, copy stride {ownCoding.Layout.CopyStride}" +
                 (ownCoding.IsVerified ? "." : "; not verified on a live car."));
         }
-        else if (!_units.State(CcmCodingUnit.ComfortSpecificFunctions).Layout.HasValue)
+        else if (!_units.State(CcmCodingUnit.Comfort).Layout.HasValue)
         {
             Log($"EasyCCM: coding layout of the comfort module is unknown for revision {_units.RevisionText}; доступны только двери.");
         }

@@ -36,8 +36,8 @@ namespace Comfort.Modules.Comfort.Windows.DumpEditor
                 // Example: 0x1000000 shows as 0x1000000 with seven digits.
                 return _format switch
                 {
-                    OffsetFormat.Decimal      => $"{Offset}",                    // 123
-                    OffsetFormat.HexAndDecimal=> $"0x{Offset:X6} ({Offset})",    // 0x00007B (123)
+                    OffsetFormat.Dec          => $"{Offset}",                    // 123
+                    OffsetFormat.HexDec       => $"0x{Offset:X6} ({Offset})",    // 0x00007B (123)
                     _                          => $"0x{Offset:X6}"               // 0x00007B
                 };
             }

@@ -617,6 +617,16 @@ public partial class DumpEditorWindow : Window, INotifyPropertyChanged
             tb.CaretIndex = Math.Min(caret, tb.Text.Length);
         }
     }
+    // Typed or pasted text that holds anything but hex digits is refused as a whole.
+    private void HexOnly_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
+        => e.Handled = !e.Text.All(Uri.IsHexDigit);
+
+    private void HexOnly_OnPaste(object sender, DataObjectPastingEventArgs e)
+    {
+        if (e.DataObject.GetData(DataFormats.Text) is not string text || !text.Trim().All(Uri.IsHexDigit))
+            e.CancelCommand();
+    }
+
     private static bool TryParseHexBytes(string input, out List<byte> bytes, out string? error)
     {
         return DumpHexParser.TryParseBytes(input, L, out bytes, out error);

@@ -1,5 +1,3 @@
-using Comfort.Core.Serialization.Dump;
-
 namespace Comfort.Modules.Comfort.Windows.DumpEditor
 {
     /// <summary>
