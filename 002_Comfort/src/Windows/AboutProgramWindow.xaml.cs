@@ -107,17 +107,17 @@ public partial class AboutProgramWindow : Window
     {
         return result.Status switch
         {
-            Comfort.Core.Licensing.LicenseValidationStatus.MissingLicense => L("about.status.no_license", "No license code stored."),
-            Comfort.Core.Licensing.LicenseValidationStatus.Valid => result.Payload?.Kind == Comfort.Core.Licensing.LicenseKind.Demo
+            Comfort.Core.Licensing.LicenseValidationStatus.NoLicense => L("about.status.no_license", "No license code stored."),
+            Comfort.Core.Licensing.LicenseValidationStatus.Valid => result.Payload?.Kind == Comfort.Core.Licensing.LicenseKind.Trial
                 ? L("about.status.valid_demo", "Demo license is ready.")
                 : L("about.status.valid", "License is valid."),
             Comfort.Core.Licensing.LicenseValidationStatus.InvalidFormat => L("about.status.invalid_format", "License code format is invalid."),
             Comfort.Core.Licensing.LicenseValidationStatus.InvalidSignature => L("about.status.invalid_signature", "License signature is invalid."),
-            Comfort.Core.Licensing.LicenseValidationStatus.MissingPublicKey => L("about.status.public_key_missing", "Public key for license verification is not configured yet."),
+            Comfort.Core.Licensing.LicenseValidationStatus.PublicKeyNotConfigured => L("about.status.public_key_missing", "Public key for license verification is not configured yet."),
             Comfort.Core.Licensing.LicenseValidationStatus.HardwareMismatch => L("about.status.hardware_mismatch", "This license does not match the current computer."),
             Comfort.Core.Licensing.LicenseValidationStatus.Expired => L("about.status.expired", "License has expired."),
-            Comfort.Core.Licensing.LicenseValidationStatus.LaunchesExhausted => L("about.status.launch_limit", "No launches are left for this license."),
-            Comfort.Core.Licensing.LicenseValidationStatus.ClockRollback => L("about.status.clock_block", "License is blocked because the system clock was moved back more than one day."),
+            Comfort.Core.Licensing.LicenseValidationStatus.LaunchLimitReached => L("about.status.launch_limit", "No launches are left for this license."),
+            Comfort.Core.Licensing.LicenseValidationStatus.BlockedClockRollback => L("about.status.clock_block", "License is blocked because the system clock was moved back more than one day."),
             Comfort.Core.Licensing.LicenseValidationStatus.Blocked => L("about.status.blocked", "License is blocked."),
             _ => result.Detail ?? L("about.value.none", "-")
         };

@@ -184,7 +184,7 @@ public partial class AdvancedSettingsWindow : Window
         try
         {
             HexDriverOperationResult result;
-            if (action == HexDriverAction.RestoreVendor)
+            if (action == HexDriverAction.Restore)
             {
                 result = await HexDriverManager.RestoreVendorDriverAsync();
             }

@@ -129,7 +129,7 @@ public partial class UpdateWindow : Window
             {
                 // The user has already been warned that the program closes, so nothing runs after
                 // this call.
-                UpdateManager.ApplyUpdateAndRestart(elevate: false);
+                UpdateManager.ApplyUpdateAndRestart(isAuto: false);
             }
             return;
         }

@@ -7,6 +7,9 @@ public sealed class ClusterEepromLayout
 
     public bool IsImmo2 { get; init; }
 
+    /// <summary>Firmware family name shown in window titles.</summary>
+    public string Family { get; init; } = "";
+
     public static ClusterEepromLayout? Detect(ClusterDumpReader dump, string? romId) => throw new NotImplementedException();
 
     public int? Address(int address, int length, ClusterAddressRole role = ClusterAddressRole.Default)

@@ -46,7 +46,7 @@ namespace Comfort.Core.Update
             }
 
             var pid = Process.GetCurrentProcess().Id;
-            var args = UpdateDownloader.BuildUpdaterArguments(pid, "installer", DownloadedInstallerPath, targetDir, "Comfort.Launcher.exe", isAuto);
+            var args = UpdateDownloader.BuildUpdaterArguments(pid, "installer", DownloadedInstallerPath, targetDir, "Comfort.exe", isAuto);
 
             var si = new ProcessStartInfo(updaterSrc)
             {

@@ -40,7 +40,7 @@ namespace Comfort.Modules.Cluster.Windows
         private readonly Func<byte, Task> _applyCountryVariantAsync;
         private readonly Func<byte, Task> _applyImpulseAsync;
         private readonly Func<byte, Task> _applyServiceIntervalAsync;
-        private readonly Func<string, Task> _applyCodingAsync;
+        private readonly Func<string, Task>? _applyCodingAsync;
 
         private readonly char[] _codingDigits;
         private bool _busyExtraOptions;
@@ -293,6 +293,16 @@ namespace Comfort.Modules.Cluster.Windows
             CountryStatusText.Text = string.Format(L("cluster.coding.country_raw", "Raw byte at 0x143: {0}"), _initialCountryVariant!.Value);
         }
 
+        private byte ComposeCountryByte()
+        {
+            // The reverse of RefreshCountryUi: Germany is 0, Europe 1 .. Australia 7. With no radio
+            // checked the read value is kept, or 0 when there is none.
+            var radios = new[] { CountryGermanyRadio, CountryEuropeRadio, CountryUsaRadio, CountryCanadaRadio,
+                CountryGbRadio, CountryJapanRadio, CountrySaudiRadio, CountryAustraliaRadio };
+            var index = Array.FindIndex(radios, r => r.IsChecked == true);
+            return index >= 0 ? (byte)index : _initialCountryVariant ?? 0;
+        }
+
         private void CountryRadio_Changed(object sender, RoutedEventArgs e)
         {
             if (_initializing || !_initialCountryVariant.HasValue) return;
@@ -421,6 +431,15 @@ namespace Comfort.Modules.Cluster.Windows
             ServiceStatusText.Text = string.Format(L("cluster.coding.service_raw", "Raw byte at 0x142: {0}"), _initialServiceInterval!.Value);
         }
 
+        private byte ComposeServiceByte()
+        {
+            // The reverse of RefreshServiceUi: QG0 0, QG1 1, QG2 2, USA/Canada 3; with no radio
+            // checked the read value is kept, or 0 when there is none.
+            var radios = new[] { ServiceQg0Radio, ServiceQg1Radio, ServiceQg2Radio, ServiceUsaRadio };
+            var index = Array.FindIndex(radios, r => r.IsChecked == true);
+            return index >= 0 ? (byte)index : _initialServiceInterval ?? 0;
+        }
+
         private void ServiceRadio_Changed(object sender, RoutedEventArgs e)
         {
             if (_initializing || !_initialServiceInterval.HasValue) return;
@@ -437,6 +456,26 @@ namespace Comfort.Modules.Cluster.Windows
             ApplyServiceButton.IsEnabled = false;
             try { await _applyServiceIntervalAsync(ComposeServiceByte()); }
             finally { _busyService = false; ApplyServiceButton.IsEnabled = true; }
+        }
+
+        private async void ApplyButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (_busyTopApply) return;
+            // Only five digits that make a valid coding (at most 32767) are written; the box is
+            // left as typed so it can be corrected.
+            if (!ClusterSoftwareCoding.TryParse(CodingTextBox.Text, out var coding) || !coding.IsValid)
+            {
+                ThemedMessageBox.Show(this,
+                    L("cluster.coding.invalid_coding", "Coding must be five digits, at most 32767."),
+                    Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            // A window opened without a coding writer has no write path for the whole coding.
+            if (_applyCodingAsync is null) { ShowNotImplemented(); return; }
+            _busyTopApply = true;
+            ApplyButton.IsEnabled = false;
+            try { await _applyCodingAsync(coding.ToString()); }
+            finally { _busyTopApply = false; ApplyButton.IsEnabled = true; }
         }
 
         private void ShowNotImplemented()

@@ -207,7 +207,7 @@ namespace Comfort.Modules.Comfort.Windows
                         StatusText = LF("eepromDump.status.ok_bytes", "OK. Bytes: {0}", result.ByteCount);
                         break;
 
-                    case EepromDumpOutcome.DumpNonZeroExit:
+                    case EepromDumpOutcome.Failed:
                         StatusText = LF("eepromDump.status.dump_failed", "Dump failed. ExitCode={0}", -1);
                         break;
 
