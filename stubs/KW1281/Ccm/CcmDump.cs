@@ -15,6 +15,15 @@ public sealed class CcmDumpPlan
     public static IReadOnlyList<(int Address, string Controller)> DoorWindows { get; } =
         [(0x2000, "42"), (0x3000, "52"), (0x4000, "62"), (0x5000, "72")];
 
+    /// <summary>Bytes of each mapped window (the CCM's at 0x1000 and the doors').</summary>
+    public const int WindowLength = 512;
+
+    /// <summary>The CCM's window, read first in a mapped read.</summary>
+    public const int CcmWindow = 0x1000;
+
+    /// <summary>The full image a mapped read fills: 0x0000..0x51FF.</summary>
+    public const int MappedFileLength = 20992;
+
     public int StartAddress { get; init; }
     public int FileLength { get; init; }
     public int BytesToRead { get; init; }
@@ -23,7 +32,8 @@ public sealed class CcmDumpPlan
     public IReadOnlyList<(int Address, string Controller)> SkippedDoorWindows { get; init; } = [];
 
     public static string? DoorControllerForAddress(int address)
-        => throw new NotImplementedException();
+        => DoorWindows.Where(d => address >= d.Address && address < d.Address + WindowLength)
+            .Select(d => d.Controller).FirstOrDefault();
 }
 
 public sealed class CcmDumpResult
