@@ -72,8 +72,6 @@ public sealed class ClusterEepromLayout
         return address;
     }
 
-    public override string ToString() => Family;
-
     /// <summary>
     /// The immo variant as the ident read gives it: twice the sum of 65535 minus each
     /// little-endian CHK word at 252-267; null when the block can't be read.
