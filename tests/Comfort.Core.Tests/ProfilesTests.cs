@@ -1,3 +1,5 @@
+using BitFab.KW1281Test.Ccm;
+using Comfort.Core.Kw1281;
 using Comfort.Core.Profiles;
 
 namespace Comfort.Core.Tests;
@@ -67,5 +69,30 @@ public class ProfilesTests : IDisposable
 
         Assert.Equal(0x55, profile.MirrorPatchOriginal["8208"]);
         Assert.False(profile.MirrorPatchApplied);
+    }
+
+    [Fact]
+    public void DumpScan_OfA1C0_IsKeptInTheProfile()
+    {
+        var dump = new byte[20992];
+        Array.Fill(dump, (byte)0xFF);
+        dump[4352] = dump[4353] = dump[4354] = 0x12; // coding byte 0, three copies
+        dump[WindowCloserHelper.GetPrimaryAddress("1C0")] = 0xF1; // closer bits clear: active
+        var driver = MirrorFoldHelper.GetProfiles("1C0").Single(p => p.SideKey == "driver");
+        foreach (var address in driver.Addresses) dump[address] = driver.TargetValue;
+        // The passenger door refused its window: its fold bytes are not taken as originals.
+        CcmReadRange[] refused = [new(0x3000, 512)];
+
+        var scan = ProfileDumpScanner.Scan(dump, refused, "1C0");
+        var profile = new CarProfile { Name = "Scan" };
+        ProfileDumpScanner.ApplyTo(profile, scan);
+        ProfilesStore.Save(profile);
+        var loaded = Assert.Single(ProfilesStore.LoadAll());
+
+        Assert.True(loaded.MirrorFoldActivated);
+        Assert.Equal(driver.Addresses.Select(a => a.ToString()).Order(), loaded.MirrorFoldOriginal.Keys.Order());
+        Assert.True(loaded.WindowCloserActivated);
+        Assert.Equal(0x12, loaded.CodingBytes[0]);
+        Assert.Equal(new[] { 0x12, 0x12, 0x12 }, loaded.CodingBytesAllSets[0]);
     }
 }
