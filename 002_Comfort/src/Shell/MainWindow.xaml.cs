@@ -1965,9 +1965,11 @@ public partial class MainWindow : Window
         {
             ProfilesStore.Save(profile);
             ProfileFillForm(profile);
-            // Reloading the list clears the selection and _currentProfile. The caller still holds
-            // the profile object it passed in.
+            // Reloading the list clears the selection and _currentProfile, so the profile is
+            // selected again, which sets _currentProfile through SelectionChanged.
             ProfilesRefreshList();
+            var found = _profiles.FirstOrDefault(x => x.Id == profile.Id);
+            if (found != null) ProfilesList.SelectedItem = found;
             if (_activeProfile?.Id == profile.Id)
                 _activeProfile = profile;
             LogAction("Profiles", string.Format(
@@ -2440,9 +2442,12 @@ public partial class MainWindow : Window
                     string.Format(L.T("profiles.import.already_exists"), imported.Name),
                     L.T("profiles.import"), MessageBoxButton.YesNo, MessageBoxImage.Question);
                 // "No" keeps both copies by giving the import a new Id. Any other answer keeps the
-                // Id, so Save replaces the existing profile.
+                // Id and takes over the stored profile's file, so Save replaces it even under
+                // another name.
                 if (conflict == MessageBoxResult.No)
                     imported.Id = Guid.NewGuid().ToString("N");
+                else
+                    imported.CurrentFilePath = _profiles.FirstOrDefault(x => x.Id == imported.Id)?.CurrentFilePath;
             }
             ProfilesStore.Save(imported);
             ProfilesRefreshList();

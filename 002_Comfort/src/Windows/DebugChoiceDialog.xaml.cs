@@ -38,11 +38,11 @@ namespace Comfort.Windows
         }
 
         /// <summary>
-        /// Setting DialogResult, even to null, closes the modal dialog. Show maps null to Cancel.
+        /// Closes the dialog with DialogResult left null, which Show maps to Cancel.
         /// </summary>
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
-            DialogResult = null;
+            Close();
         }
 
         /// <summary>

@@ -52,6 +52,15 @@ public partial class ClusterWindow : Window
         // The update check runs after load so it does not delay showing the window.
         Loaded += async (_, __) => await CheckForUpdateAsync();
 
+        // The saved theme is merged here too: cluster mode can be the first window opened, and its
+        // editors look up the App.* resources. "Light"/"Dark" map to the bundled themes; blank is dark.
+        var savedTheme = SettingsStore.Current.Theme;
+        ApplyTheme(savedTheme.Equals("Light", StringComparison.OrdinalIgnoreCase)
+            ? "Themes/Theme.Light.xaml"
+            : savedTheme.Equals("Dark", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(savedTheme)
+                ? "Themes/Theme.Dark.xaml"
+                : savedTheme);
+
         _logsDir = ClusterRunner.DumpDirectory;
         ApplyTexts();
         RefreshUi();
