@@ -1,6 +1,8 @@
 // Stand-in for the outside KW1281 library (BitFab.KW1281Test): a simulated module answers in place of a car.
 //
-// The port name names a folder. Each module in it is a pair of files named by its bus address in hex:
+// The port name names a folder: the port itself when it is a folder, else (a port such as COM3) the
+// folder of that name inside the folder the environment variable KW1281_SIMULATION gives.
+// Each module in it is a pair of files named by its bus address in hex:
 //   46.bin   the module's EEPROM image (the CCM's covers 0x0000-0x51FF, the door windows included)
 //   46.txt   one fact per line, "key value"; blank lines and lines starting with # are skipped:
 //     ecu <text>              ident after "ECU:", e.g. "ecu 1C0959799C  46 Komfortgeraet HLO 0001"
@@ -54,9 +56,11 @@ internal sealed class SimulatedModule
 
     public static SimulatedModule Connect(string port, int busAddress)
     {
-        if (!Directory.Exists(port))
+        var root = Environment.GetEnvironmentVariable("KW1281_SIMULATION");
+        var folder = Directory.Exists(port) || string.IsNullOrWhiteSpace(root) ? port : Path.Combine(root, port);
+        if (!Directory.Exists(folder))
             throw new IOException($"The port '{port}' does not exist.");
-        var module = new SimulatedModule(port, busAddress);
+        var module = new SimulatedModule(folder, busAddress);
         module.EnsureAnswers();
         return module;
     }
