@@ -3,14 +3,6 @@ using Comfort.Core.Localization;
 
 namespace Comfort.Core.Tests;
 
-/// <summary>
-/// LocalizationManager.Instance is one for the whole process: tests that switch its language run
-/// alone, never beside other test classes.
-/// </summary>
-[CollectionDefinition(nameof(LanguageCollection), DisableParallelization = true)]
-public sealed class LanguageCollection;
-
-[Collection(nameof(LanguageCollection))]
 public sealed class LocalizationTests : IDisposable
 {
     private static LocalizationManager Loc => LocalizationManager.Instance;

@@ -21,12 +21,11 @@ public static class ClusterEditorFields
                 [(light, 1)],
                 d => d.Raw.Byte(light)?.ToString("X2", CultureInfo.InvariantCulture) ?? "",
                 (_, value) => byte.TryParse(value.Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var b)
-                    ? [new ClusterWriteBlock(light, [b])]
+                    ? Blocks(ClusterSettingsEncoder.IlluminationTest(b))
                     : throw new InvalidOperationException("Enter a HEX byte: 00..FF")));
 
-        // The service reset pattern is eight zero bytes and FF (ClusterSettingsEncoder.ServiceReset);
-        // ticking writes it, unticking writes nothing.
-        byte[] reset = [0, 0, 0, 0, 0, 0, 0, 0, 0xFF];
+        // The service reset pattern (eight zero bytes and FF); ticking writes it, unticking writes nothing.
+        var reset = Blocks(ClusterSettingsEncoder.ServiceReset())[0].Bytes;
         if (layout.Address(352, reset.Length) is { } service)
             fields.Add(new ClusterEditorField(
                 "service_reset",
@@ -34,9 +33,13 @@ public static class ClusterEditorFields
                 "Resets the service counters.",
                 [(service, reset.Length)],
                 d => (d.Raw.Slice(service, reset.Length) is { } now && now.AsSpan().SequenceEqual(reset)).ToString(),
-                (_, value) => value == bool.TrueString ? [new ClusterWriteBlock(service, reset)] : [],
+                (_, value) => value == bool.TrueString ? Blocks(ClusterSettingsEncoder.ServiceReset()) : [],
                 IsBoolean: true));
 
         return fields;
     }
+
+    // The layout maps these offsets to themselves (or not at all), so the encoders' blocks are written as they are.
+    private static IReadOnlyList<ClusterWriteBlock> Blocks(IReadOnlyList<ClusterWriteSet> sets)
+        => sets.SelectMany(s => s.Blocks).ToList();
 }

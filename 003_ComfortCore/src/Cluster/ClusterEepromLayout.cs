@@ -49,7 +49,8 @@ public sealed class ClusterEepromLayout
             return null;
         }
 
-        return ImmoVariant(raw) == 2 ? Vwk501Immo2 : Vwk501;
+        // ReadIdent's immo variant (the CHK-word sum) stands in the ident's OdometerKm place.
+        return ClusterDumpValues.ReadIdent(raw).OdometerKm == 2 ? Vwk501Immo2 : Vwk501;
     }
 
     /// <summary>
@@ -70,21 +71,5 @@ public sealed class ClusterEepromLayout
         }
 
         return address;
-    }
-
-    /// <summary>
-    /// The immo variant as the ident read gives it: twice the sum of 65535 minus each
-    /// little-endian CHK word at 252-267; null when the block can't be read.
-    /// </summary>
-    private static int? ImmoVariant(ClusterDumpReader raw)
-    {
-        if (raw.Slice(252, 16) is not { } chk) return null;
-        var variant = 0;
-        for (var i = 0; i < 16; i += 2)
-        {
-            variant += (65535 - (chk[i] | (chk[i + 1] << 8))) * 2;
-        }
-
-        return variant;
     }
 }

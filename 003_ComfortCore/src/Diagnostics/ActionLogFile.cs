@@ -24,12 +24,12 @@ namespace Comfort.Core.Diagnostics
         {
             get
             {
-                var value = (Settings.SettingsStore.Current ?? new Settings.AppSettings()).LogMaxBytes;
+                var value = Settings.SettingsStore.Current.LogMaxBytes;
                 return value <= 0 ? 1024 * 1024 : value;
             }
         }
 
-        public static bool IsEnabled => (Settings.SettingsStore.Current ?? new Settings.AppSettings()).FileLoggingEnabled;
+        public static bool IsEnabled => Settings.SettingsStore.Current.FileLoggingEnabled;
 
         /// <summary>
         /// Writes one line in the main window's format, e.g. "[12:34:56] [Airbag] message".

@@ -13,7 +13,10 @@ public sealed record MirrorFoldProfile(string SideKey, IReadOnlyList<int> Addres
 public sealed record MirrorFoldStatus(bool IsActive, bool IsPartial, string ValuesSummary,
     IReadOnlyList<KeyValuePair<int, byte>> Values);
 
-/// <summary>Mirror-fold detection and activation constants, in the manner of WindowCloserHelper.</summary>
+/// <summary>
+/// Mirror folding of the front doors: the families that have it, each door's fold bytes and the
+/// status those bytes give.
+/// </summary>
 public static class MirrorFoldHelper
 {
     /// <summary>The value written to every mirror-fold byte to switch folding on.</summary>

@@ -2,7 +2,7 @@
 // There is no USB here: no cable is ever found.
 namespace BitFab.KW1281Test.Interface;
 
-public enum UsbCableDriver { NotFound, None, WinUsb, RossTech, Other }
+public enum UsbCableDriver { NotFound, None, WinUsb, RossTech }
 
 public sealed record UsbCableInfo(UsbCableDriver Driver, string Service);
 

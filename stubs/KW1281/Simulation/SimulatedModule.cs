@@ -129,7 +129,7 @@ internal sealed class SimulatedModule
             var hit = start < address + CcmDumpPlan.WindowLength && address < start + length;
             if (hit && !Answers(int.Parse(controller, NumberStyles.HexNumber, CultureInfo.InvariantCulture)))
                 throw new CcmRefusedException(
-                    $"Read of 0x{address:X4}..0x{address + CcmDumpPlan.WindowLength - 1:X4} refused: door module {controller} does not answer.");
+                    $"Access to 0x{address:X4}..0x{address + CcmDumpPlan.WindowLength - 1:X4} refused: door module {controller} does not answer.");
         }
     }
 
