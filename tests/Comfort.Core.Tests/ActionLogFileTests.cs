@@ -17,7 +17,7 @@ public sealed class ActionLogFileTests : IDisposable
     }
 
     [Fact]
-    public void Entries_are_appended_and_read_back_newest_first()
+    public void Entries_AreAppendedAndReadBackNewestFirst()
     {
         SettingsStore.Current.FileLoggingEnabled = true;
         ActionLogFile.AppendEntry(_dir, "UI", "first");
@@ -31,7 +31,7 @@ public sealed class ActionLogFileTests : IDisposable
     }
 
     [Fact]
-    public void Read_back_stops_at_the_recent_200_lines()
+    public void ReadBack_StopsAtTheRecent200Lines()
     {
         SettingsStore.Current.FileLoggingEnabled = true;
         for (int i = 0; i < 205; i++)
@@ -45,7 +45,7 @@ public sealed class ActionLogFileTests : IDisposable
     }
 
     [Fact]
-    public void Over_the_size_limit_only_whole_newest_lines_stay()
+    public void OverTheSizeLimit_OnlyWholeNewestLinesStay()
     {
         SettingsStore.Current.FileLoggingEnabled = true;
         SettingsStore.Current.LogMaxBytes = 100;
@@ -59,7 +59,7 @@ public sealed class ActionLogFileTests : IDisposable
     }
 
     [Fact]
-    public void Nothing_is_written_with_file_logging_off_and_a_missing_log_reads_empty()
+    public void WithFileLoggingOff_NothingIsWritten_AndAMissingLogReadsEmpty()
     {
         SettingsStore.Current.FileLoggingEnabled = false;
         ActionLogFile.Append(_dir, "hidden");

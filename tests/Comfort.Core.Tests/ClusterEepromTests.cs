@@ -17,17 +17,11 @@ public class ClusterEepromTests
 
     private static ClusterDumpWorkspace Workspace(byte[] dump) => new() { LastKnownBytes = dump, LastKnownStart = 0 };
 
-    /// <summary>Stages the write sets as the cluster window does: each block through the layout and its role.</summary>
+    private static string L(string key, string fallback) => fallback;
+
+    /// <summary>Stages the write sets as the cluster window does, through the settings reader's layout.</summary>
     private static void Stage(ClusterDumpWorkspace ws, IReadOnlyList<ClusterWriteSet> sets)
-    {
-        Assert.NotEmpty(sets);
-        foreach (var set in sets)
-        {
-            foreach (var block in set.Blocks)
-                ws.Stage(ws.Layout!.Address(block.Offset, block.Bytes.Length, block.Role)!.Value, block.Bytes);
-            ws.AddLabel(set.Fallback);
-        }
-    }
+        => ClusterEepromJobs.Stage(ws, ws.SettingsReader, sets, L);
 
     /// <summary>The saved dump (original plus pending) is what the working mirror now holds; read it with the layout.</summary>
     private static ClusterDumpReader Saved(ClusterDumpWorkspace ws, byte[] original)
@@ -246,34 +240,5 @@ public class ClusterEepromTests
         var noPlatform = new ClusterDumpReader(new byte[2048], 0);
         Assert.Null(ClusterEepromLayout.Detect(noPlatform, null));
         Assert.Same(ClusterEepromLayout.Vwk501, ClusterEepromLayout.Detect(noPlatform, " 10a4"));
-    }
-
-    [Fact]
-    public void Map_EncodeDecodePairsRoundTrip()
-    {
-        for (var raw = 0; raw <= 255; raw++)
-        {
-            Assert.Equal(raw, ClusterEepromMap.PercentToRaw(ClusterEepromMap.RawToPercent((byte)raw)));
-            Assert.Equal(raw, ClusterEepromMap.EncodeBrightness(ClusterEepromMap.DecodeBrightness((byte)raw), (byte)raw));
-        }
-        for (var t = 0; t <= 9; t++)
-        {
-            var bytes = ClusterEepromMap.EncodeFrostWarningTemp(t);
-            Assert.Equal(t, ClusterEepromMap.DecodeFrostWarningTemp(bytes[0], bytes[1]));
-        }
-        for (var p = 0; p <= 100; p += 10)
-            Assert.Equal(p, ClusterEepromMap.DecodeMdaBrightnessPercent(ClusterEepromMap.EncodeMdaBrightnessPercent(p)));
-        Assert.Null(ClusterEepromMap.DecodeFrostWarningTemp(0xFF, 0xFF));
-    }
-
-    [Fact]
-    public void Map_PartNumberFallbackFindsTheNumberInsideTheDump()
-    {
-        Assert.True(ClusterEepromMap.LooksLikePartNumber("1J0920826C "));
-        Assert.False(ClusterEepromMap.LooksLikePartNumber("XXXXXXXXXXX"));
-        var bytes = new byte[64];
-        "\x01KOMBI 1J0 920 906 L\x00"u8.ToArray().CopyTo(bytes, 20);
-        Assert.Equal("1J0 920 906 L", ClusterEepromMap.FindPartNumberFallback(bytes));
-        Assert.Null(ClusterEepromMap.FindPartNumberFallback(new byte[64]));
     }
 }

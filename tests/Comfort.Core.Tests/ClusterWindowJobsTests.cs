@@ -35,7 +35,7 @@ public sealed class ClusterWindowJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task KeptSessionReadsEepromWritesAStagedChangeAndReadsSkc()
+    public async Task KeptSession_ReadsEepromWritesAStagedChangeAndReadsSkc()
     {
         Cluster("skc 01234");
         using var session = await Kw1281Session.OpenAsync(ConnectionSettings.Port, ConnectionSettings.ClusterBaud, ClusterRunner.UiAddress);
@@ -58,7 +58,7 @@ public sealed class ClusterWindowJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task RefusedWriteKeepsTheStagedChangeAndTheCluster()
+    public async Task RefusedWrite_KeepsTheStagedChangeAndTheCluster()
     {
         Cluster("protect 320 16");
         Func<string, Task<ClusterRunResult>> run = command => ClusterRunner.RunAsync(command);
@@ -68,7 +68,7 @@ public sealed class ClusterWindowJobsTests : IDisposable
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => ClusterEepromJobs.WritePendingAsync(run, ws, _folder, L));
 
-        Assert.Contains("WriteEeprom failed", refused.Message);
+        Assert.StartsWith("The cluster refused the write.", refused.Message);
         Assert.Equal(1, ws.PendingCount);
         Assert.Equal(128, Image[326]);
     }

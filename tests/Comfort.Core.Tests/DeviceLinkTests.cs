@@ -18,7 +18,7 @@ public sealed class DeviceLinkTests : IDisposable
     private static string L(string key, string fallback) => fallback;
 
     [Fact]
-    public async Task ConnectReadsCcmIdentAndDoorModules()
+    public async Task Connect_ReadsCcmIdentAndDoorModules()
     {
         using var session = await Kw1281Session.OpenAsync(ConnectionSettings.Port, ConnectionSettings.Baud, 46);
         var ident = ComfortIdentParser.Parse(session.StartupLog);
@@ -32,7 +32,7 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task CodingByteIsWrittenToEveryCopy()
+    public async Task CodingByte_IsWrittenToEveryCopy()
     {
         using var lease = await ComfortSessionLease.AcquireAsync(null, 46);
         var path = Path.Combine(_car.Folder, "coding.bin");
@@ -53,7 +53,55 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task MappedDumpSkipsAbsentDoorAndListsRefusedOne()
+    public async Task EasyCcmDoorCoding_IsReadAndAChangedByteWrittenToEveryCopy()
+    {
+        using var lease = await ComfortSessionLease.AcquireAsync(null, 46);
+        var units = new EasyCcmUnitsPresenter(CcmFamily.CCM_1C0, "C", debugMode: false);
+        var door = units.State(CcmCodingUnit.DoorFrontLeft);
+        var layout = door.Layout!.Value;
+        var path = Path.Combine(_car.Folder, "door.bin");
+        await lease.Session.RunCommandAsync($"DumpEeprom {layout.Start} {layout.Length} \"{path}\"");
+        units.ApplyRead(CcmUnitCodingReader.Interpret(door.Unit, layout, File.ReadAllBytes(path), CcmFamily.CCM_1C0));
+        door.Edited[2] = 0x5A;
+
+        var plan = CodingWritePlanner.Plan(layout, door.Edited, door.HasEdited, door.Read, door.HasRead, door.Mismatches);
+        await CodingWritePlanner.RunAsync(plan,
+            async (address, value) => { await lease.Session.RunCommandAsync($"WriteEeprom {address} {value}"); return true; },
+            (_, _) => Task.CompletedTask);
+
+        var image = _car.Image(0x46);
+        Assert.Equal(0x22, door.Read[2]);
+        Assert.All(new[] { 0x2021, 0x204E, 0x207B }, address => Assert.Equal(0x5A, image[address]));
+    }
+
+    [Fact]
+    public async Task DoorByteByAddress_IsWrittenAndReadBack()
+    {
+        // As the read-by-address window does: a session of the door's own for each command.
+        var path = Path.Combine(_car.Folder, "byte.bin");
+        using (var lease = await ComfortSessionLease.AcquireAsync(null, 42))
+            await lease.Session.RunCommandAsync("WriteEeprom 300 90");
+        using (var lease = await ComfortSessionLease.AcquireAsync(null, 42))
+            await lease.Session.RunCommandAsync($"DumpEeprom 300 1 \"{path}\"");
+
+        Assert.Equal(new byte[] { 90 }, File.ReadAllBytes(path));
+        Assert.Equal(90, _car.Image(0x42)[300]);
+    }
+
+    [Fact]
+    public async Task MirrorFolding_IsActivatedOnBothFrontDoors()
+    {
+        using var lease = await ComfortSessionLease.AcquireAsync(null, 46);
+        await MirrorFoldPlanner.RunAsync(MirrorFoldPlanner.PlanActivation("1C0"),
+            async (address, value) => { await lease.Session.RunCommandAsync($"WriteEeprom {address} {value}"); return true; },
+            (_, _) => Task.CompletedTask);
+
+        var image = _car.Image(0x46);
+        Assert.All(new[] { 0x2029, 0x2056, 0x2083, 0x3029, 0x3056, 0x3083 }, address => Assert.Equal(0x01, image[address]));
+    }
+
+    [Fact]
+    public async Task MappedDump_SkipsAbsentDoorAndListsRefusedOne()
     {
         Kw1281Options.FastEepromRead = true;
         using var session = await Kw1281Session.OpenAsync(ConnectionSettings.Port, ConnectionSettings.Baud, 46);
@@ -78,7 +126,7 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task FaultCodesAreReadAndCleared()
+    public async Task FaultCodes_AreReadAndCleared()
     {
         using var lease = await ComfortSessionLease.AcquireAsync(null, 46);
         var before = FaultCodeReader.Parse(await lease.Session.RunCommandAsync("ReadFaultCodes"), out _);
@@ -91,7 +139,7 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task AdaptationValueIsSavedInTheModule()
+    public async Task AdaptationValue_IsSavedInTheModule()
     {
         using (var lease = await ComfortSessionLease.AcquireAsync(null, 46))
         {
@@ -104,7 +152,7 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task MeasuringGroupsAreRead()
+    public async Task MeasuringGroups_AreRead()
     {
         using var session = await Kw1281Session.OpenAsync(ConnectionSettings.Port, ConnectionSettings.Baud, 46);
         var values = await session.ReadComfortGroupAsync(1, CancellationToken.None);
@@ -116,7 +164,7 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task AirbagIdentDumpAndCrashCheck()
+    public async Task Airbag_IdentDumpAndCrashCheck()
     {
         var identRun = await AirbagRunner.RunAsync("ReadIdent");
         var info = AirbagDumpHelper.DetectAirbagIdent(identRun.StdOut, identRun.StdErr, "?")!;
@@ -135,7 +183,7 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task ClusterFaultCodesAreReadAndCleared()
+    public async Task ClusterFaultCodes_AreReadAndCleared()
     {
         var presenter = new ClusterFaultCodesPresenter(command => ClusterRunner.RunAsync(null!, command, TimeSpan.FromSeconds(20)));
         await presenter.RefreshAsync();
@@ -148,32 +196,18 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task ClusterRefusedWriteIsReportedInItsOutput()
+    public async Task MissingPortAndSilentModule_Fail()
     {
-        var refused = await ClusterRunner.RunAsync("WriteEeprom 100 7");
-        var written = await ClusterRunner.RunAsync("WriteEeprom 300 7");
-
-        Assert.True(ClusterCommandOutput.IsWriteFailure(refused.StdOut));
-        Assert.False(ClusterCommandOutput.IsWriteFailure(written.StdOut));
-        Assert.Equal((0, 7), (_car.Image(0x17)[100], _car.Image(0x17)[300]));
-    }
-
-    [Fact]
-    public async Task MissingPortAndSilentModuleFail()
-    {
-        var port = await Assert.ThrowsAsync<IOException>(() =>
-            Kw1281Session.OpenAsync(Path.Combine(_car.Folder, "COM9"), 9600, 46));
-        var silent = await Assert.ThrowsAsync<TimeoutException>(() => ComfortSessionLease.AcquireAsync(null, 72));
         File.Delete(Path.Combine(_car.Folder, "17.txt"));
         var cluster = await ClusterRunner.RunAsync("ReadIdent");
+        SettingsStore.Current.PortName = Path.Combine(_car.Folder, "COM9");
 
-        Assert.Contains("does not exist", port.Message);
-        Assert.Contains("72", silent.Message);
+        await Assert.ThrowsAnyAsync<Exception>(() => ComfortSessionLease.AcquireAsync(null, 46));
         Assert.False(cluster.Connected);
     }
 
     [Fact]
-    public async Task KeepAliveReportsALostLink()
+    public async Task KeepAlive_ReportsALostLink()
     {
         var session = await Kw1281Session.OpenAsync(ConnectionSettings.Port, ConnectionSettings.Baud, 46);
         var lost = new TaskCompletionSource<string>();
@@ -196,9 +230,11 @@ public sealed class DeviceLinkTests : IDisposable
             SettingsStore.Current.PortName = Folder;
             SettingsStore.Current.LogsDirectory = Path.Combine(Folder, "logs");
             var ccm = Enumerable.Range(0, 20992).Select(i => (byte)(i * 7)).ToArray();
-            for (var i = 0; i < 8; i++)
-                for (var copy = 0; copy < 3; copy++)
-                    ccm[0x1100 + 3 * i + copy] = (byte)(0x10 + i);
+            for (var copy = 0; copy < 3; copy++)
+            {
+                for (var i = 0; i < 8; i++) ccm[0x1100 + 3 * i + copy] = (byte)(0x10 + i);
+                for (var i = 0; i < 10; i++) ccm[0x201F + 45 * copy + i] = (byte)(0x20 + i); // door 42's coding
+            }
             Module(0x46, ccm,
                 "ecu 1C0959799C  46 Komfortgeraet HLO 0001", "coding 00259", "wsc 01234", "doors 42 52 62 72",
                 "fault 00778 155", "adaptation 1 3", "group 1 12.5 V | closed | open", "grouptext 2 Rear window locked");

@@ -8,7 +8,7 @@ public sealed class DumpSearchTests
     private static readonly byte[] Pattern = [0x01, 0x02];
 
     [Fact]
-    public void Find_next_finds_at_or_after_start_and_continues_past_the_match()
+    public void FindNext_FindsAtOrAfterStartAndContinuesPastTheMatch()
     {
         var first = DumpSearch.FindNext(Data, Pattern, 0, wrap: true);
         var second = DumpSearch.FindNext(Data, Pattern, DumpSearch.NextStart(first.Index, Pattern.Length), wrap: true);
@@ -18,20 +18,20 @@ public sealed class DumpSearchTests
     }
 
     [Fact]
-    public void Past_the_last_match_the_search_wraps_only_when_asked()
+    public void PastTheLastMatch_TheSearchWrapsOnlyWhenAsked()
     {
         Assert.Equal(new DumpSearchResult(1, true), DumpSearch.FindNext(Data, Pattern, 5, wrap: true));
         Assert.False(DumpSearch.FindNext(Data, Pattern, 5, wrap: false).Found);
     }
 
     [Fact]
-    public void A_pattern_missing_from_the_dump_is_not_found()
+    public void APatternMissingFromTheDump_IsNotFound()
     {
         Assert.False(DumpSearch.FindNext(Data, [0x02, 0x01], 0, wrap: true).Found);
     }
 
     [Fact]
-    public void Fill_changes_and_marks_only_differing_bytes_inside_the_buffer()
+    public void Fill_ChangesAndMarksOnlyDifferingBytesInsideTheBuffer()
     {
         byte[] data = [0x00, 0x11, 0x00, 0x22];
         var changed = new bool[4];

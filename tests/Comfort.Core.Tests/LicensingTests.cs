@@ -12,8 +12,10 @@ namespace Comfort.Core.Tests;
 // writes the user's settings file. The server settings point at stand-ins on 127.0.0.1.
 public class LicensingTests
 {
+    // A start with a code would show the refusal best, but it saves the settings file; the check it
+    // makes is run here directly instead.
     [Fact]
-    public async Task Startup_without_code_against_refusing_server_stays_unlicensed()
+    public async Task StartupWithoutCode_StaysUnlicensed_AndTheServerCheckGoesToTheConfiguredServer()
     {
         var url = Loopback.FreeUrl();
         using var server = LicenseServerStandIn.Start(url);
@@ -23,28 +25,18 @@ public class LicensingTests
         LicenseManager.StartupResult = null;
 
         var notice = await LicenseStartup.RunAsync(settings);
+        var check = await LicenseServerChecker.CheckAsync("L-1", "HASH", "code", 0);
 
         Assert.Null(notice);
         Assert.Null(settings.LicenseCode);
         Assert.False(HiddenFeatureAccess.IsUnlocked(settings));
-    }
-
-    [Fact]
-    public async Task Server_check_goes_to_the_configured_server()
-    {
-        var url = Loopback.FreeUrl();
-        using var server = LicenseServerStandIn.Start(url);
-        SettingsStore.Current.LicenseServerUrl = url;
-
-        var result = await LicenseServerChecker.CheckAsync("L-1", "HASH", "code", 0);
-
-        Assert.Equal(LicenseServerStatus.Banned, result?.ParsedStatus);
+        Assert.Equal(LicenseServerStatus.Banned, check?.ParsedStatus);
     }
 
     [Theory]
     [InlineData("@@@")] // not base64url
     [InlineData("e30")] // "{}": JSON without payload or signature
-    public void Malformed_code_is_invalid_format(string code)
+    public void MalformedCode_IsInvalidFormat(string code)
     {
         var result = LicenseManager.Evaluate(new AppSettings { LicenseCode = code }, DateTime.UtcNow, persistUsageState: false);
 
@@ -53,7 +45,7 @@ public class LicensingTests
     }
 
     [Fact]
-    public void Decoded_code_ends_at_missing_public_key_without_counting_a_launch()
+    public void DecodedCode_EndsAtMissingPublicKeyWithoutCountingALaunch()
     {
         var settings = new AppSettings { LicenseCode = CodeForThisMachine() };
 
@@ -67,7 +59,7 @@ public class LicensingTests
     }
 
     [Fact]
-    public void Stored_block_is_reported()
+    public void StoredBlock_IsReported()
     {
         var settings = new AppSettings { LicenseCode = CodeForThisMachine(), LicenseBlockedUtc = "2024-01-01T00:00:00Z" };
 
@@ -77,7 +69,7 @@ public class LicensingTests
     }
 
     [Fact]
-    public void Clock_rolled_back_over_a_day_blocks_and_the_block_stays()
+    public void ClockRolledBackOverADay_BlocksAndTheBlockStays()
     {
         var now = DateTime.UtcNow;
         var lagging = new AppSettings { LicenseCode = CodeForThisMachine(), LicenseLastRunUtc = now.AddHours(12).ToString("O") };

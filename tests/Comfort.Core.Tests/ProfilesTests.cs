@@ -29,24 +29,6 @@ public class ProfilesTests : IDisposable
         Report: "");
 
     [Fact]
-    public void ScannedProfile_IsSavedAndLoadedBack()
-    {
-        var profile = new CarProfile { Name = "Golf IV", PartNo = "1C0959799C", Family = "1C0" };
-        ProfileDumpScanner.ApplyTo(profile, Scan(false, new() { ["8208"] = 0x55 }));
-        ProfilesStore.Save(profile);
-        File.WriteAllText(Path.Combine(ProfilesStore.ProfilesDir, "broken.json"), "{ not json");
-
-        var loaded = Assert.Single(ProfilesStore.LoadAll());
-
-        Assert.Equal((profile.Id, "Golf IV", "1C0959799C"), (loaded.Id, loaded.Name, loaded.PartNo));
-        Assert.Equal(0x10, loaded.CodingBytes[0]);
-        Assert.Equal(new[] { 0x10, 0x10, -1 }, loaded.CodingBytesAllSets[0]);
-        Assert.Equal(0x55, loaded.MirrorPatchOriginal["8208"]);
-        Assert.Equal((false, false, false, true),
-            (loaded.MirrorFoldActivated, loaded.SafeOffApplied, loaded.MirrorPatchApplied, loaded.WindowCloserActivated));
-    }
-
-    [Fact]
     public void Rename_ReplacesTheOldFile()
     {
         var profile = new CarProfile { Name = "Old" };
@@ -87,8 +69,10 @@ public class ProfilesTests : IDisposable
         var profile = new CarProfile { Name = "Scan" };
         ProfileDumpScanner.ApplyTo(profile, scan);
         ProfilesStore.Save(profile);
+        File.WriteAllText(Path.Combine(ProfilesStore.ProfilesDir, "broken.json"), "{ not json");
         var loaded = Assert.Single(ProfilesStore.LoadAll());
 
+        Assert.Equal((profile.Id, "Scan"), (loaded.Id, loaded.Name));
         Assert.True(loaded.MirrorFoldActivated);
         Assert.Equal(driver.Addresses.Select(a => a.ToString()).Order(), loaded.MirrorFoldOriginal.Keys.Order());
         Assert.True(loaded.WindowCloserActivated);

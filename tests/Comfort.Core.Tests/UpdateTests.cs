@@ -7,7 +7,7 @@ namespace Comfort.Core.Tests;
 public class UpdateTests
 {
     [Fact]
-    public async Task Check_finds_newer_version_and_download_writes_the_installer()
+    public async Task Check_FindsNewerVersion_AndDownloadWritesTheInstaller()
     {
         var root = Directory.CreateTempSubdirectory("comfort-update-");
         try

@@ -25,7 +25,7 @@ public sealed class UpdateCoreTests : IDisposable
         => UpdateCore.Run(0, installer, Target, launch, _log.Add);
 
     [Fact]
-    public void Successful_install_deletes_the_installer_and_relaunches_the_app()
+    public void SuccessfulInstall_DeletesTheInstallerAndRelaunchesTheApp()
     {
         var launched = Path.Combine(_root, "launched");
         var installer = WriteInstaller(
@@ -42,7 +42,7 @@ public sealed class UpdateCoreTests : IDisposable
     }
 
     [Fact]
-    public void Installer_that_fails_twice_is_kept_and_the_exit_code_reported()
+    public void InstallerThatFailsTwice_IsKeptAndTheExitCodeReported()
     {
         // An installed copy is there, so the outcome tells of the installer and not of missing files.
         Directory.CreateDirectory(Target);
@@ -60,7 +60,7 @@ public sealed class UpdateCoreTests : IDisposable
     }
 
     [Fact]
-    public void Target_without_the_core_library_is_reported_incomplete()
+    public void TargetWithoutTheCoreLibrary_IsReportedIncomplete()
     {
         var installer = WriteInstaller(
             "mkdir -p \"$dir\"\nfor f in Comfort.exe Comfort.dll Comfort.runtimeconfig.json; do echo new > \"$dir/$f\"; done\n");
