@@ -250,9 +250,9 @@ namespace Comfort.Modules.Cluster.Windows
 
         private void RefreshCruiseControlUi()
         {
-            CruiseControlCheck.IsEnabled = _cruiseAvailable;
+            CruiseControlCheck.IsEnabled = _cruiseAvailable && _initialCruiseActive is not null;
             // Cruise control needs both the availability flag and a readable value. When the value
-            // is null, the checkbox still follows _cruiseAvailable.
+            // is null, the checkbox is disabled.
             if (!_cruiseAvailable || _initialCruiseActive is null)
             {
                 CruiseControlStatusText.Text = Unavailable();
