@@ -19,6 +19,7 @@ namespace Comfort.Modules.Cluster.Windows
         private Kw1281Session _ownedSession;
         private Kw1281Session _session;
         private bool _busy;
+        private bool _closed;
 
         /// <summary>
         /// Pass an open session to reuse it; with null, Start opens and owns its own link to
@@ -34,7 +35,11 @@ namespace Comfort.Modules.Cluster.Windows
 
             // Also runs when the window closes mid-test, so an owned session is released however
             // the window is dismissed.
-            Closed += (_, _) => ReleaseSession();
+            Closed += (_, _) =>
+            {
+                _closed = true;
+                ReleaseSession();
+            };
         }
 
         private void ApplyTexts()
@@ -82,10 +87,16 @@ namespace Comfort.Modules.Cluster.Windows
                 else
                 {
                     StatusText.Text = L("cluster.status.connecting", "Connecting...");
-                    _ownedSession = await Kw1281Session.OpenAsync(
+                    Kw1281Session opened = await Kw1281Session.OpenAsync(
                         ConnectionSettings.Port,
                         ConnectionSettings.ClusterBaud,
                         ControllerAddress);
+                    if (_closed)
+                    {
+                        opened.Dispose();
+                        return;
+                    }
+                    _ownedSession = opened;
                     _session = _ownedSession;
 
                     // Only an owned session is logged here; a shared one was opened elsewhere.
