@@ -31,6 +31,7 @@ public partial class ClusterRpmCurveWindow : Window
     private bool _valuesVisible;
     private bool _initialized;
     private bool _busy;
+    private bool _loadingBoxes;
 
     public ClusterRpmCurveWindow(string dumpLabel, int[]? realRpm, int[]? realSteps,
         Func<double[], int[], Task> applyAsync)
@@ -103,6 +104,7 @@ public partial class ClusterRpmCurveWindow : Window
 
     private void LoadValuesIntoBoxes()
     {
+        _loadingBoxes = true;
         Rpm0Box.Text = _rpm[0].ToString("0", CultureInfo.InvariantCulture);
         Rpm1Box.Text = _rpm[1].ToString("0", CultureInfo.InvariantCulture);
         Rpm2Box.Text = _rpm[2].ToString("0", CultureInfo.InvariantCulture);
@@ -112,6 +114,7 @@ public partial class ClusterRpmCurveWindow : Window
         Step1Box.Text = _steps[1].ToString(CultureInfo.InvariantCulture);
         Step2Box.Text = _steps[2].ToString(CultureInfo.InvariantCulture);
         Step3Box.Text = _steps[3].ToString(CultureInfo.InvariantCulture);
+        _loadingBoxes = false;
 
         RefreshDegrees();
     }
@@ -175,9 +178,9 @@ public partial class ClusterRpmCurveWindow : Window
 
     private void ValueBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
-        // LoadValuesIntoBoxes also raises TextChanged. In "from EEPROM" mode and during
-        // construction this guard stops box text from being parsed back into the arrays.
-        if (!_initialized || IndividualRadio.IsChecked != true) return;
+        // LoadValuesIntoBoxes also raises TextChanged. While it runs, in "from EEPROM" mode and
+        // during construction this guard stops box text from being parsed back into the arrays.
+        if (!_initialized || _loadingBoxes || IndividualRadio.IsChecked != true) return;
 
         // Values are read as the user types; the monotonic check fires on
         // LostFocus instead, where it doesn't fight mid-typing.
