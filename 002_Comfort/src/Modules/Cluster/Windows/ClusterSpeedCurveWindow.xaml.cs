@@ -277,6 +277,7 @@ public partial class ClusterSpeedCurveWindow : Window
             _speed[i] = i == 7 ? topSpeed : _speedFromEeprom[i] * factor;
             _steps[i] = (int)(_stepsFromEeprom[i] * factor);
         }
+        EnforceSpeedRange();
         LoadValuesIntoBoxes();
         RedrawCurve();
     }
