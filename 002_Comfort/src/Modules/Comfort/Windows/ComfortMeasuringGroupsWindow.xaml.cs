@@ -249,6 +249,10 @@ namespace Comfort.Modules.Comfort.Windows
                     }
                 }
             }
+            catch (OperationCanceledException)
+            {
+                StatusText.Text = L("cluster.status.disconnected", "Not connected");
+            }
             catch (Exception ex)
             {
                 StatusText.Text = L("cluster.status.disconnected", "Not connected");
