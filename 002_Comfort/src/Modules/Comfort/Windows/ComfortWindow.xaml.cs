@@ -726,7 +726,7 @@ public partial class ComfortWindow : Window
 
     private async Task ReadEepromAndFillUiAsync()
     {
-        if (_busy)
+        if (_busy || _mirrorPatchBusy)
         {
             return;
         }
@@ -910,7 +910,7 @@ public partial class ComfortWindow : Window
 
     private async Task WriteChangesAsync()
     {
-        if (_busy)
+        if (_busy || _mirrorPatchBusy)
         {
             return;
         }
@@ -1505,7 +1505,7 @@ public partial class ComfortWindow : Window
 
     private async Task CheckMirrorFoldAsync()
     {
-        if (_busy)
+        if (_busy || _mirrorPatchBusy)
         {
             return;
         }
@@ -1659,7 +1659,7 @@ public partial class ComfortWindow : Window
 
     private async Task DeactivateMirrorFoldAsync()
     {
-        if (_busy)
+        if (_busy || _mirrorPatchBusy)
         {
             return;
         }
@@ -1714,7 +1714,7 @@ public partial class ComfortWindow : Window
 
     private async Task ActivateMirrorFoldAsync()
     {
-        if (_busy)
+        if (_busy || _mirrorPatchBusy)
         {
             return;
         }
