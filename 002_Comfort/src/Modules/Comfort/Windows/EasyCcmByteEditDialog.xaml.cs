@@ -36,11 +36,11 @@ namespace Comfort.Modules.Comfort.Windows
             if (_syncing)
                 return;
 
-            // A parsed hex value reformats both boxes, so typing "f" immediately becomes "0F" and
-            // the binary box becomes "00001111".
+            // A parsed hex value updates only the binary box, so typing "f" leaves the hex box as
+            // typed and the binary box becomes "00001111".
             if (TryParseHex(HexTextBox.Text, out byte value))
             {
-                SetValueInternal(value);
+                SetOtherText(value, BinaryTextBox, Convert.ToString(value, 2).PadLeft(8, '0'));
                 UpdateValidationState(isValid: true);
                 return;
             }
@@ -55,7 +55,7 @@ namespace Comfort.Modules.Comfort.Windows
 
             if (TryParseBinary(BinaryTextBox.Text, out byte value))
             {
-                SetValueInternal(value);
+                SetOtherText(value, HexTextBox, value.ToString("X2", CultureInfo.InvariantCulture));
                 UpdateValidationState(isValid: true);
                 return;
             }
@@ -92,6 +92,20 @@ namespace Comfort.Modules.Comfort.Windows
             {
                 HexTextBox.Text = value.ToString("X2", CultureInfo.InvariantCulture);
                 BinaryTextBox.Text = Convert.ToString(value, 2).PadLeft(8, '0');
+            }
+            finally
+            {
+                _syncing = false;
+            }
+        }
+
+        private void SetOtherText(byte value, TextBox target, string text)
+        {
+            Value = value;
+            _syncing = true;
+            try
+            {
+                target.Text = text;
             }
             finally
             {
