@@ -101,12 +101,14 @@ namespace Comfort.UI
                 }
             }
             dlg.ShowDialog();
-            // Closing by the title bar leaves _result as None; that maps to No for Yes/No styles
-            // and OK otherwise, never Cancel. The image argument does not change the result.
+            // Closing by the title bar leaves _result as None; that maps to Cancel for styles with
+            // a Cancel button, No for Yes/No and OK otherwise. The image argument does not change the result.
             if (dlg._result != MessageBoxResult.None) return dlg._result;
-            return buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel
-                ? MessageBoxResult.No
-                : MessageBoxResult.OK;
+            return buttons is MessageBoxButton.OKCancel or MessageBoxButton.YesNoCancel
+                ? MessageBoxResult.Cancel
+                : buttons is MessageBoxButton.YesNo
+                    ? MessageBoxResult.No
+                    : MessageBoxResult.OK;
         }
 
         public static MessageBoxResult Show(string text, string title,
