@@ -46,10 +46,9 @@ public static partial class AirbagDumpHelper
     };
 
     /// <summary>
-    /// Each entry holds a part number, an index, a coding value and a description. Some part
-    /// numbers repeat a coding value under different indexes, for example 12345 under "09" and "0M"
-    /// for 6Q0909605A. Lookups must therefore use the index to pick one entry. Part numbers are
-    /// normalized before they are compared, so the spelling here does not need spaces.
+    /// Each entry holds a part number, an index, a coding value and a description. Lookups use the
+    /// index to pick one entry. Part numbers are normalized before they are compared, so the
+    /// spelling here does not need spaces.
     /// </summary>
     private static readonly IReadOnlyList<AirbagCodingPreset> _codingPresets = new[]
     {
@@ -100,12 +99,12 @@ public static partial class AirbagDumpHelper
         new AirbagCodingPreset("6Q0909605A", "UM", 21837, "Driver + passenger + side airbags + electric belt tensioners, USA (Brazil 605A) with seat belt detection"),
         new AirbagCodingPreset("6Q0909605A", "UN", 21838, "Driver + passenger + side airbags + electric belt tensioners, USA (Mexico 605A) with seat belt detection"),
         new AirbagCodingPreset("6Q0909605A", "1N", 12622, "Driver + passenger + side airbags + electric belt tensioners, USA (Mexico 605A) with seat belt detection"),
-        new AirbagCodingPreset("6Q0909605A", "0M", 12345, "Driver + passenger + side airbags + electric belt tensioners, USA"),
+        new AirbagCodingPreset("6Q0909605A", "0M", 12365, "Driver + passenger + side airbags + electric belt tensioners, USA"),
         new AirbagCodingPreset("6Q0909605A", "1M", 12621, "Driver + passenger + side airbags + electric belt tensioners, USA (Brazil 605A) with seat belt detection"),
 
         new AirbagCodingPreset("6Q0909605F", "01", 12337, "Driver + side + side curtain airbags + electric belt tensioners"),
         new AirbagCodingPreset("6Q0909605F", "02", 12338, "Driver + passenger + side + side curtain airbags + electric belt tensioners"),
-        new AirbagCodingPreset("6Q0909605F", "X1", 12337, "Driver + passenger + side + side curtain airbags + electric belt tensioners"),
+        new AirbagCodingPreset("6Q0909605F", "X1", 22577, "Driver + passenger + side + side curtain airbags + electric belt tensioners"),
         new AirbagCodingPreset("6Q0909605F", "X4", 22580, "Driver + passenger + side + side curtain airbags + electric belt tensioners, USA"),
         new AirbagCodingPreset("6Q0909605F", "Y3", 22835, "Driver + passenger + side + side curtain airbags + electric belt tensioners, USA with seat belt detection"),
         new AirbagCodingPreset("6Q0909605F", "Y4", 22836, "Driver + passenger + side + side curtain airbags + electric belt tensioners, USA with seat belt detection"),

@@ -378,8 +378,8 @@ public static partial class AirbagDumpHelper
         var index = NormalizeIndex(ident?.Index);
         if (!string.IsNullOrWhiteSpace(index))
         {
-            // Several indexes can share one coding value, for example 12345 under "09" and "0M".
-            // The ident's own index is used to break the tie.
+            // Several indexes can share one coding value. The ident's own index is used to break
+            // the tie.
             var exact = presets.FirstOrDefault(p =>
                 p.CodingValue == codingValue &&
                 NormalizeIndex(p.Index) == index);
