@@ -50,7 +50,7 @@ public static class ProfileCodingGrid
                     continue;
                 }
 
-                if (profile.CodingBytes.TryGetValue(i, out var single))
+                if ((!hasMultiSlot || s == 0) && profile.CodingBytes.TryGetValue(i, out var single))
                     sets[s][i] = single;
                 else
                     sets[s][i] = Missing;
