@@ -71,7 +71,7 @@ public static class ProfileDumpScanner
         var windowCloserActive = ScanWindowCloser(dumpBytes, family, sb);
 
         // 5) Coding: all byte sets
-        var (codingBytes, codingAllSets) = ScanCoding(dumpBytes, family, sb);
+        var (codingBytes, codingAllSets) = ScanCoding(dumpBytes, family, WasRead, sb);
 
         return new ProfileDumpScan(
             MirrorFoldOriginal: mirrorFoldOriginal,
@@ -229,7 +229,7 @@ public static class ProfileDumpScanner
     }
 
     private static (Dictionary<int, byte>? single, Dictionary<int, int[]>? allSets) ScanCoding(
-        byte[] dump, string family, StringBuilder report)
+        byte[] dump, string family, Func<int, bool> wasRead, StringBuilder report)
     {
         var single = new Dictionary<int, byte>();
         var allSets = new Dictionary<int, int[]>();
@@ -238,14 +238,14 @@ public static class ProfileDumpScanner
         if (byteCount <= 0)
             return (single, allSets);
 
-        // Each coding byte has up to three address sets. A set with no address, or one past the
-        // dump, is stored as -1, and only the first set feeds the single-byte map.
+        // Each coding byte has up to three address sets. A set with no address, or one that was
+        // not read, is stored as -1, and only the first set feeds the single-byte map.
         for (var i = 0; i < byteCount; i++)
         {
             var addresses = CcmCodingDumpHelper.GetCodingAddresses(family, i);
             var vals = new int[3];
             for (var j = 0; j < 3; j++)
-                vals[j] = j < addresses.Length && addresses[j] < dump.Length ? dump[addresses[j]] : -1;
+                vals[j] = j < addresses.Length && wasRead(addresses[j]) ? dump[addresses[j]] : -1;
 
             allSets[i] = vals;
             if (vals[0] >= 0)
@@ -272,7 +272,8 @@ public static class ProfileDumpScanner
         // kept.
         profile.MirrorFoldActivated = scan.MirrorFoldActivated;
 
-        if (scan.SafeOffApplied == false || profile.SafeOriginal.Count == 0)
+        if ((scan.SafeOffApplied == false && scan.SafeOriginal.Count == PatchHelper.SafeOffAddresses.Length) ||
+            profile.SafeOriginal.Count == 0)
             profile.SafeOriginal = scan.SafeOriginal;
         profile.SafeOffApplied = scan.SafeOffApplied;
 
@@ -288,8 +289,8 @@ public static class ProfileDumpScanner
         if (scan.WindowCloserActive.HasValue)
             profile.WindowCloserActivated = scan.WindowCloserActive;
 
-        // An empty coding scan leaves the stored coding values untouched.
-        if (scan.CodingAllSets.Count > 0)
+        // A coding scan that read no byte leaves the stored coding values untouched.
+        if (scan.CodingAllSets.Any(kv => kv.Value.Any(v => v >= 0)))
             profile.CodingBytesAllSets = scan.CodingAllSets;
         if (scan.CodingBytes.Count > 0)
             profile.CodingBytes = scan.CodingBytes;
