@@ -43,6 +43,7 @@ public partial class MainWindow : Window
     // Single open module session, reused by the other windows instead of each
     // one opening its own link; null whenever no connection is kept open.
     private Kw1281Session? _activeSession;
+    private bool _closed;
 
     private bool _hasIdent;
     private string _identSummary = "—";
@@ -97,6 +98,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             AppTraceLogger.Trace("LIFECYCLE", "MainWindow closed.");
+            _closed = true;
             _activeSession?.Dispose();
             // Отложенная установка обновления запускается при закрытии окна,
             // если не идёт переключение режима.
@@ -535,9 +537,10 @@ public partial class MainWindow : Window
             if (session.IsIdentified)
                 await ReadDoorModulesAsync(session);
 
-            // Only a persistent session is kept and watched for loss. Otherwise the port is
-            // released immediately, and later actions open their own connection.
-            if (SettingsStore.Current.ComfortPersistentSession)
+            // Only a persistent session is kept and watched for loss, and only while the window is
+            // open. Otherwise the port is released immediately, and later actions open their own
+            // connection.
+            if (SettingsStore.Current.ComfortPersistentSession && !_closed)
             {
                 _activeSession = session;
                 session.ConnectionLost += ActiveSession_ConnectionLost;

@@ -27,6 +27,7 @@ public partial class ClusterWindow : Window
     /// </summary>
     private string _logsDir = null!;
     private bool _busy;
+    private bool _closed;
     /// <summary>
     /// The kept session while ClusterPersistentSession is on and the cluster answered; null
     /// otherwise, and then every command opens its own session.
@@ -43,6 +44,7 @@ public partial class ClusterWindow : Window
         Closed += (_, __) =>
         {
             AppTraceLogger.Trace("LIFECYCLE", "ClusterWindow closed.");
+            _closed = true;
             DropSession();
             // The deferred updater starts only on a real close. During a mode switch another
             // window takes over and the app keeps running.
@@ -275,6 +277,11 @@ public partial class ClusterWindow : Window
             if (SettingsStore.Current.ClusterPersistentSession)
             {
                 _session = await Kw1281Session.OpenAsync(ConnectionSettings.Port, ConnectionSettings.ClusterBaud, ClusterRunner.UiAddress);
+                if (_closed)
+                {
+                    DropSession();
+                    return;
+                }
                 _session.ConnectionLost += Session_ConnectionLost;
                 startupLog = _session.StartupLog;
             }
