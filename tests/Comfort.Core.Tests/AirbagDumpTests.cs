@@ -48,4 +48,15 @@ public class AirbagDumpTests
         Assert.Throws<ArgumentException>(() => AirbagDumpHelper.ApplyCodingInfo(new byte[300], 74, 0));
         Assert.Null(AirbagDumpHelper.ReadCodingInfo(new byte[300]));
     }
+
+    [Fact]
+    public void CodingPresets_SpellTheirIndex()
+    {
+        // A coding value is its index in ASCII: "0M" is 30 4D (12365), "X1" is 58 31 (22577).
+        static int CodingOf(string part, string index) => AirbagDumpHelper
+            .GetKnownCodingPresets(new AirbagIdentInfo(AirbagDumpKind.VW61, 768, "768", "", part, index))
+            .First(p => p.Index == index && !p.IsSoftSuggestion).CodingValue;
+
+        Assert.Equal((12365, 22577), (CodingOf("6Q0909605A", "0M"), CodingOf("6Q0909605F", "X1")));
+    }
 }

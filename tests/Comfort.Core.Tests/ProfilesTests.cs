@@ -1,5 +1,6 @@
 using BitFab.KW1281Test.Ccm;
 using Comfort.Core.Kw1281;
+using Comfort.Core.Patches;
 using Comfort.Core.Profiles;
 
 namespace Comfort.Core.Tests;
@@ -78,5 +79,21 @@ public class ProfilesTests : IDisposable
         Assert.True(loaded.WindowCloserActivated);
         Assert.Equal(0x12, loaded.CodingBytes[0]);
         Assert.Equal(new[] { 0x12, 0x12, 0x12 }, loaded.CodingBytesAllSets[0]);
+    }
+
+    [Fact]
+    public void RefusedSafeByte_KeepsTheStoredOriginals_AndLeavesItsCodingSlotMissing()
+    {
+        var dump = new byte[20992];
+        Array.Fill(dump, (byte)0x12);
+        // The SAFE-off addresses are the three copies of coding byte 2; the second one was refused.
+        CcmReadRange[] refused = [new(PatchHelper.SafeOffAddresses[1], 1)];
+        var profile = new CarProfile { SafeOriginal = PatchHelper.SafeOffAddresses.ToDictionary(a => a.ToString(), _ => 0x34) };
+
+        ProfileDumpScanner.ApplyTo(profile, ProfileDumpScanner.Scan(dump, refused, "1C0"));
+        var grid = ProfileCodingGrid.BuildSets(profile, ProfileCodingGrid.ResolveCapacity(profile));
+
+        Assert.All(profile.SafeOriginal.Values, v => Assert.Equal(0x34, v));
+        Assert.Equal(new[] { 0x12, ProfileCodingGrid.Missing, 0x12 }, grid.Select(set => set[2]));
     }
 }
