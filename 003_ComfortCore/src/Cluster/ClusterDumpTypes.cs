@@ -5,7 +5,7 @@ namespace Comfort.Core.Cluster;
 /// <param name="PartNumberFromScan">True when P/N comes from session DID scan, false when `F1 87` spare slot is empty.</param>
 /// <param name="Vin">A17-1000 VIN on the label/HEX path (PaketD only).</param>
 /// <param name="DonorVin">M59 donor VIN at HEX (0x3429) — NOT from F1 9E livelist.</param>
-/// <param name="OdometerKm">Legal odometer km (0611=1, offset 3–4). Null when `0000` / not decoded.</param>
+/// <param name="ImmoVariant">Immo variant from the EEPROM CHK check-sum words. Null when not decoded.</param>
 /// <param name="Coding">97* ASCII coding suffix (18 chars after first space).</param>
 /// <param name="MfdLanguage">HEX HMI language (0x8C98) when read; null if skipped/error.</param>
 /// <param name="DaysSinceService">0614 (bytes 3–4, big-endian) — days since last service reset.</param>
@@ -16,7 +16,7 @@ public sealed record ClusterDumpIdent(
     bool PartNumberFromScan,
     string? Vin,
     string? DonorVin,
-    int? OdometerKm,
+    int? ImmoVariant,
     string? Coding,
     byte? MfdLanguage,
     int? DaysSinceService,

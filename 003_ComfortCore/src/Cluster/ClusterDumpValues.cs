@@ -117,19 +117,19 @@ public static class ClusterDumpValues
         return bytes;
     }
 
-    /// <summary>Coolant warning thresholds: raw values divided by 8, plus whether the upper and lower bounds differ.</summary>
+    /// <summary>Coolant display range: raw values divided by 8, plus whether the mode words differ (linear).</summary>
     public static ClusterCoolantSettings ReadCoolantSettings(ClusterDumpReader dump)
     {
-        var warnRaw = dump.Le16(728);
-        var telltaleRaw = dump.Le16(730);
-        var upperRaw = dump.Le16(740);
-        var lowerRaw = dump.Le16(742);
+        var fromRaw = dump.Le16(728);
+        var toRaw = dump.Le16(730);
+        var modeRaw = dump.Le16(740);
+        var modeDefaultRaw = dump.Le16(742);
         // Integer division drops remainders, so raw 805 and raw 800 both give 100.
-        int? warning = warnRaw == null ? null : warnRaw.Value / 8;
-        int? telltale = telltaleRaw == null ? null : telltaleRaw.Value / 8;
-        // Null, not false, when either bound can't be read.
-        var two = upperRaw != null && lowerRaw != null ? upperRaw.Value != lowerRaw.Value : (bool?)null;
-        return new ClusterCoolantSettings(warning, telltale, two);
+        int? fromC = fromRaw == null ? null : fromRaw.Value / 8;
+        int? toC = toRaw == null ? null : toRaw.Value / 8;
+        // Null, not false, when either mode word can't be read.
+        var isLinear = modeRaw != null && modeDefaultRaw != null ? modeRaw.Value != modeDefaultRaw.Value : (bool?)null;
+        return new ClusterCoolantSettings(fromC, toC, isLinear);
     }
 
     // Fuel gauge: a signed litres shift (raw 128 = 0 l, each 4 raw = 1 l) and a warning
@@ -168,9 +168,9 @@ public static class ClusterDumpValues
             dump.Bit(485, 8),
             dump.Bit(495, 1, ClusterAddressRole.ForgottenLight),
             Percent(dump.Byte(468)),
-            dump.Byte(466) is { } lower ? lower : null,
+            dump.Byte(466),
             Percent(dump.Byte(469)),
-            dump.Byte(467) is { } upper ? upper : null);
+            dump.Byte(467));
     }
 
     private static double? Percent(byte? raw) => raw == null ? null : ClusterEepromMap.RawToPercent(raw.Value);
@@ -180,44 +180,42 @@ public static class ClusterDumpValues
     public static ClusterMfdSettings ReadMfdSettings(ClusterDumpReader dump)
     {
         // Only raw values 1, 17, 65 and 129 are recognised; anything else, including an unreadable
-        // byte, leaves the SPD mode unknown.
-        bool? spd = dump.Byte(501) switch { 1 => false, 17 or 65 or 129 => true, _ => null };
+        // byte, leaves the frost warning unknown.
+        bool? frostWarningActive = dump.Byte(501) switch { 1 => false, 17 or 65 or 129 => true, _ => null };
         var lowB = dump.Byte(512);
         var highB = dump.Byte(513);
-        // The frost threshold is only decoded while the SPD byte is recognised, so SPD and frost
-        // are always both null or both set.
-        int? frost = spd == null || lowB == null || highB == null
+        // The frost threshold is only decoded while the mode byte is recognised, so the mode and
+        // the threshold are always both null or both set.
+        int? frost = frostWarningActive == null || lowB == null || highB == null
             ? null
             : ClusterEepromMap.DecodeFrostWarningTemp(lowB.Value, highB.Value);
         if (frost == null)
         {
-            spd = null; // the SPD mode is only reported together with a readable frost threshold
+            frostWarningActive = null; // the mode is only reported together with a readable frost threshold
         }
 
-        // The low-fuel chime is set when 927 holds 0xE6; it is hidden when 928 can't be read
+        // MDA brightness is active when 927 holds 0xE6; it is hidden when 928 can't be read
         // or a known layout has no MFA.
-        var yellowFuel = dump.ByteEquals(927, 0xE6);
-        var menu1 = dump.Byte(928);
-        // An unknown layout keeps the chime value; only a detected layout without an MFA hides it.
-        if (menu1 == null || dump.Layout != null && !ClusterCapabilities.HasMfa(dump))
+        var mdaBrightnessActive = dump.ByteEquals(927, 0xE6);
+        var mdaBrightnessRaw = dump.Byte(928);
+        // An unknown layout keeps the value; only a detected layout without an MFA hides it.
+        if (mdaBrightnessRaw == null || dump.Layout != null && !ClusterCapabilities.HasMfa(dump))
         {
-            yellowFuel = null;
+            mdaBrightnessActive = null;
         }
 
-        var displayPage = dump.Layout == null || ClusterCapabilities.HasMfa(dump) ? dump.Bit(1046, 32) : null;
-        var fisArrows = dump.Layout == null || ClusterCapabilities.HasFullFis(dump) ? dump.ByteEquals(1047, 0x6B) : null;
-        // The stored bit is inverted: a clear bit 4 at 1070 means fuel is shown as a percentage.
-        var display3FuelPercent = dump.Bit(1070, 4) is { } reserve1
-            ? !reserve1
-            : (bool?)null;
+        var distanceToEmpty = dump.Layout == null || ClusterCapabilities.HasMfa(dump) ? dump.Bit(1046, 32) : null;
+        var welcomeMessage = dump.Layout == null || ClusterCapabilities.HasFullFis(dump) ? dump.ByteEquals(1047, 0x6B) : null;
+        // The stored bit is inverted: a clear bit 4 at 1070 means consumption is shown at standstill.
+        var fuelConsumptionAtStandstill = !dump.Bit(1070, 4);
 
         return new ClusterMfdSettings(
-            spd,
+            frostWarningActive,
             frost,
-            displayPage,
-            fisArrows,
-            display3FuelPercent,
-            yellowFuel,
+            distanceToEmpty,
+            welcomeMessage,
+            fuelConsumptionAtStandstill,
+            mdaBrightnessActive,
             dump.Byte(928) is { } mfdBrightness
                 ? ClusterEepromMap.DecodeMdaBrightnessPercent(mfdBrightness)
                 : null);
@@ -244,14 +242,9 @@ public static class ClusterDumpValues
     public static int? ReadWorkshopCode(ClusterDumpReader dump)
     {
         var raw = dump.Raw;
-        byte count;
+        if (raw.Byte(0) is not { } count || count >= 10)
         {
-            if (raw.Byte(0) is not { } c || c >= 10)
-            {
-                return null;
-            }
-
-            count = c;
+            return null;
         }
 
         // With count below 10 the record lies within raw bytes 1-30; count 2 reads bytes 7-9, the
@@ -313,17 +306,17 @@ public static class ClusterDumpValues
     /// <summary>Service vector reset defaults in km and days.</summary>
     public static ClusterServiceInterval ReadServiceInterval(ClusterDumpReader dump)
     {
-        var longService = dump.Byte(361);
-        var shortService = dump.Byte(363);
-        var shortDays = dump.Byte(366);
+        var minThousandKm = dump.Byte(361);
+        var maxThousandKm = dump.Byte(363);
+        var warningHundredKm = dump.Byte(366);
         return new ClusterServiceInterval(
-            longService == null ? null : longService.Value * 1000,
-            shortService == null ? null : shortService.Value * 1000,
+            minThousandKm == null ? null : minThousandKm.Value * 1000,
+            maxThousandKm == null ? null : maxThousandKm.Value * 1000,
             dump.Le16(364),
-            shortDays == null ? null : shortDays.Value * 100);
+            warningHundredKm == null ? null : warningHundredKm.Value * 100);
     }
 
-    // Ident fields. Serial/manufacture are nulled when they're runs of 'X' (blank).
+    // Ident fields. The VIN and the donor VIN are nulled when they're runs of 'X' (blank).
     public static ClusterDumpIdent ReadIdent(ClusterDumpReader dump)
     {
         string? TextAt(int address, int length) => dump.Slice(address, length) is { } t
@@ -331,21 +324,21 @@ public static class ClusterDumpValues
             : null;
 
         var hardware = TextAt(284, 11)?.TrimEnd() ?? "";
-        var hardwareOwnedByController = false;
+        var partNumberFromScan = false;
         if (!ClusterEepromMap.LooksLikePartNumber(hardware))
         {
             // Some dumps keep the cluster's part number further in; the ASCII fallback will find it.
             hardware = ClusterEepromMap.FindPartNumberFallback(dump.Bytes) ?? "";
             // Marked as found by the fallback only when the scan actually returned text.
-            hardwareOwnedByController = hardware.Length > 0;
+            partNumberFromScan = hardware.Length > 0;
         }
-        var serial = Empty(TextAt(210, 17));
-        var manufacture = Empty(TextAt(228, 17));
+        var vin = Empty(TextAt(210, 17));
+        var donorVin = Empty(TextAt(228, 17));
 
-        // A manufacture field that just repeats the serial is dropped.
-        if (manufacture != null && string.Equals(manufacture, serial, StringComparison.Ordinal))
+        // A donor VIN that just repeats the VIN is dropped.
+        if (donorVin != null && string.Equals(donorVin, vin, StringComparison.Ordinal))
         {
-            manufacture = null;
+            donorVin = null;
         }
 
         // Immo variant: EEPROM CHK check-sum bytes 252-267 → the sum of 2 × (65535 − chkᵢ),
@@ -359,13 +352,13 @@ public static class ClusterDumpValues
             {
                 // Each little-endian word adds twice its complement to 65535; an all-0xFF block
                 // gives 0, and a word 0xFFFE adds 2.
-                var chkWord = (int)(chk[i] | (chk[i + 1] << 8));
+                var chkWord = chk[i] | (chk[i + 1] << 8);
                 immoVariant += (65535 - chkWord) * 2;
             }
         }
 
         var coding = ReadCoding(dump);
-        var workshopCode = coding == null ||
+        var codingText = coding == null ||
                            coding.ExtraOptions is not { } extraOptions ||
                            coding.CountryVariant is not { } countryVariant ||
                            coding.ServiceInterval is not { } serviceInterval ||
@@ -375,14 +368,14 @@ public static class ClusterDumpValues
 
         return new ClusterDumpIdent(
             hardware,
-            hardwareOwnedByController,
-            serial,
-            manufacture,
+            partNumberFromScan,
+            vin,
+            donorVin,
             immoVariant,
-            workshopCode,
+            codingText,
             dump.Byte(327),
             dump.Le16(352),
-            dump.Le16(354) is { } tenth ? tenth * 100 : null);
+            dump.Le16(354) * 100);
     }
 
     /// <summary>Treat an all-'X' string as blank.</summary>

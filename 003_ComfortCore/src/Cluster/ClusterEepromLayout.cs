@@ -49,8 +49,7 @@ public sealed class ClusterEepromLayout
             return null;
         }
 
-        // ReadIdent's immo variant (the CHK-word sum) stands in the ident's OdometerKm place.
-        return ClusterDumpValues.ReadIdent(raw).OdometerKm == 2 ? Vwk501Immo2 : Vwk501;
+        return ClusterDumpValues.ReadIdent(raw).ImmoVariant == 2 ? Vwk501Immo2 : Vwk501;
     }
 
     /// <summary>
