@@ -56,7 +56,7 @@ public static class ClusterSettingsEncoder
     public static IReadOnlyList<ClusterWriteSet> IlluminationBrightness(ClusterDumpReader? dump, int needles, int scales, int displays)
     {
         if (dump is not { } d) return None;
-        var sets = new List<ClusterWriteBlock>();
+        var blocks = new List<ClusterWriteBlock>();
         // The order is needles, scales, displays. Each target becomes two bytes, and each is
         // encoded against its current raw byte. One unreadable pair aborts all three, so
         // brightness is never half-applied.
@@ -64,10 +64,10 @@ public static class ClusterSettingsEncoder
         {
             var raw = d.Slice(off, 2);
             if (raw == null) return None;
-            sets.Add(Block(off, ClusterEepromMap.EncodeBrightness(target, raw[0]), ClusterEepromMap.EncodeBrightness(target, raw[1])));
+            blocks.Add(Block(off, ClusterEepromMap.EncodeBrightness(target, raw[0]), ClusterEepromMap.EncodeBrightness(target, raw[1])));
         }
         return One("cluster.patches.modifications.illumination_brightness",
-            "Illumination brightness", sets.ToArray());
+            "Illumination brightness", blocks.ToArray());
     }
 
     public static IReadOnlyList<ClusterWriteSet> IlluminationTest(byte newByte)
@@ -115,23 +115,23 @@ public static class ClusterSettingsEncoder
     public static IReadOnlyList<ClusterWriteSet> FrostWarning(ClusterDumpReader? dump, bool active, int tempC)
     {
         if (dump is not { } d) return None;
-        byte? l0 = d.Byte(501);
+        byte? frostMode = d.Byte(501);
         // Only these four current values are accepted. Any other byte, or an unreadable one,
         // leaves frost warning untouched.
-        if (l0 is not (0x01 or 0x11 or 0x41 or 0x81)) return None;
+        if (frostMode is not (0x01 or 0x11 or 0x41 or 0x81)) return None;
         // Turning the warning off always writes the plain 0x01 state, whatever variant was set.
         if (!active)
             return One("cluster.mfdsettings.frost_warning", "Frost warning", Block(501, 0x01));
         if (tempC is < 0 or > 9) return None;
         // 0x01 means no variant is chosen yet. The variant is picked from bytes 291 and 926, and
         // both must be readable.
-        if (l0 == 0x01)
+        if (frostMode == 0x01)
         {
             if (d.Byte(291) is not { } b291 || d.Byte(926) is not { } b926) return None;
-            l0 = b291 == 0x34 ? (byte)0x81 : (byte)(b926 == 0xFF ? 0x11 : 0x41);
+            frostMode = b291 == 0x34 ? (byte)0x81 : (byte)(b926 == 0xFF ? 0x11 : 0x41);
         }
         return One("cluster.mfdsettings.frost_warning", "Frost warning",
-            Block(501, l0.Value),
+            Block(501, frostMode.Value),
             new ClusterWriteBlock(512, ClusterEepromMap.EncodeFrostWarningTemp(tempC)));
     }
 
@@ -323,13 +323,13 @@ public static class ClusterSettingsEncoder
         // The selector must be one the profile lists. An unknown selector writes nothing.
         if (ClusterCodingProfile.Impulses(d).FirstOrDefault(p => p.Selector == selector) is not { } hit) return None;
         // The selector goes in both nibbles. For example, 3 becomes 0x33.
-        byte b322 = (byte)((selector << 4) | selector);
+        byte doubledSelector = (byte)((selector << 4) | selector);
 
         // With the ABS speed signal, only 318 and 319 are written, and the calibration block is
         // left alone.
         if (a4Kdf && ClusterDumpValues.IsAbsSpeedSignal(d))
             return One("cluster.coding.impulse", "Distance Impulse Number",
-                Block(318, b322),
+                Block(318, doubledSelector),
                 Block(319, hit.Selector));
         // A preset without an impulse count changes only the selector byte.
         if (hit.Impulses is not { } impulses)
@@ -354,7 +354,7 @@ public static class ClusterSettingsEncoder
                 Block(321, selector),
                 new ClusterWriteBlock(334, cal));
         return One("cluster.coding.impulse", "Distance Impulse Number",
-            Block(320, b322),
+            Block(320, doubledSelector),
             Block(321, hit.Selector),
             new ClusterWriteBlock(334, cal));
     }
