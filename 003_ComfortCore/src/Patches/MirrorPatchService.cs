@@ -74,20 +74,19 @@ public sealed class MirrorPatchService
         var address = PatchHelper.MirrorScanStart + windowOffset;
         // This is an offset into dump, not an absolute address. FindMirrorCodeBlock guarantees it
         // is at least 0.
-        var headerAddress = windowOffset + PatchHelper.MirrorHeaderOffset;
+        var headerOffset = windowOffset + PatchHelper.MirrorHeaderOffset;
         var target = PatchHelper.MirrorPatchReplacementCode;
 
         var pending = new List<MirrorPatchWrite>();
         // Header differences are collected before code differences, so pending lists header
         // addresses first.
-        Collect(pending, dump, headerAddress, address + PatchHelper.MirrorHeaderOffset,
+        Collect(pending, dump, headerOffset, address + PatchHelper.MirrorHeaderOffset,
             PatchHelper.MirrorHeaderEnabled);
         Collect(pending, dump, windowOffset, address, target);
 
-        var header = PatchHelper.MirrorHeaderEnabled;
         // Enabled only when all four header bytes equal the computed enabled anchor. This is
         // independent of whether the code matches.
-        var enabled = PatchHelper.MatchesAt(dump, headerAddress, header);
+        var enabled = PatchHelper.MatchesAt(dump, headerOffset, PatchHelper.MirrorHeaderEnabled);
 
         _log($"Mirror patch block found at 0x{address:X4} " +
              $"(header 0x{address + PatchHelper.MirrorHeaderOffset:X4}, enabled={enabled}); " +

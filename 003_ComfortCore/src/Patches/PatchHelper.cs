@@ -162,17 +162,17 @@ public static class PatchHelper
             return -1;
         }
 
-        var anchor = new byte[MirrorAnchorLength];
-        var anchor2 = new byte[MirrorAnchorLength];
-        Array.Copy(MirrorPatchOriginalCode, anchor, MirrorAnchorLength);
-        Array.Copy(MirrorPatchReplacementCode, anchor2, MirrorAnchorLength);
+        var factoryAnchor = new byte[MirrorAnchorLength];
+        var patchedAnchor = new byte[MirrorAnchorLength];
+        Array.Copy(MirrorPatchOriginalCode, factoryAnchor, MirrorAnchorLength);
+        Array.Copy(MirrorPatchReplacementCode, patchedAnchor, MirrorAnchorLength);
 
         // The factory code is searched first; the patched code is searched only if no factory
         // anchor is found. Only the first 8 bytes are compared.
-        var code = FindPattern(dump, anchor);
+        var code = FindPattern(dump, factoryAnchor);
         if (code < 0)
         {
-            code = FindPattern(dump, anchor2);
+            code = FindPattern(dump, patchedAnchor);
         }
 
         // This also turns -1 into -1. It rejects a block found in the first four bytes, since its

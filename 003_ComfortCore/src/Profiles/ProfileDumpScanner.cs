@@ -34,10 +34,10 @@ public static class ProfileDumpScanner
     {
         // Only the mirror-fold addresses set this length. For addresses 100 and 250 the result is
         // 251, and a family with no profiles gives 0.
-        var maxMirror = MirrorFoldHelper.GetProfiles(family)
+        var mirrorAddresses = MirrorFoldHelper.GetProfiles(family)
             .SelectMany(p => p.Addresses).ToList();
 
-        return maxMirror.Count > 0 ? maxMirror.Max() + 1 : 0;
+        return mirrorAddresses.Count > 0 ? mirrorAddresses.Max() + 1 : 0;
     }
 
     /// <summary>
@@ -149,10 +149,10 @@ public static class ProfileDumpScanner
             var val = dump[addr];
             original[addr.ToString()] = val;
 
-            if (val != 0xC6)
+            if (val != PatchHelper.SafeOffValue)
                 applied = false;
 
-            report.AppendLine($"  addr {addr} = 0x{val:X2}  (target 0x{0xC6:X2})");
+            report.AppendLine($"  addr {addr} = 0x{val:X2}  (target 0x{PatchHelper.SafeOffValue:X2})");
         }
 
         report.AppendLine($"  SAFE OFF: {(applied == true ? "✓ Применён" : "✗ Не применён")}");
@@ -165,29 +165,28 @@ public static class ProfileDumpScanner
         var original = new Dictionary<string, int>();
         bool? applied = null;
 
-        // CCM ROM starts at offset 0x2000 in the CCM dump
-        const int ccmRomOffset = 0x2000;
-        // Read 512 bytes from CCM ROM start to find the code block
-        const int searchLen = 512;
+        // The code block is searched in the driver door module's window of the dump
+        const int windowOffset = PatchHelper.MirrorScanStart;
+        const int searchLen = PatchHelper.MirrorScanLength;
 
         // The search window must fit in the dump. Only its first and last bytes are checked
         // against the refused ranges.
-        if (dump.Length >= ccmRomOffset + searchLen &&
-            wasRead(ccmRomOffset) && wasRead(ccmRomOffset + searchLen - 1))
+        if (dump.Length >= windowOffset + searchLen &&
+            wasRead(windowOffset) && wasRead(windowOffset + searchLen - 1))
         {
-            var ccmRom = new byte[searchLen];
-            Array.Copy(dump, ccmRomOffset, ccmRom, 0, searchLen);
+            var doorWindow = new byte[searchLen];
+            Array.Copy(dump, windowOffset, doorWindow, 0, searchLen);
 
-            var codeOffsetInRom = PatchHelper.FindMirrorCodeBlock(ccmRom);
-            if (codeOffsetInRom >= 0)
+            var codeOffsetInWindow = PatchHelper.FindMirrorCodeBlock(doorWindow);
+            if (codeOffsetInWindow >= 0)
             {
-                // The header sits 4 bytes before the code block. With the block at ROM offset 20,
+                // The header sits 4 bytes before the code block. With the block at window offset 20,
                 // the stored keys are 8208..8211 for the header and 8212..8261 for the code.
-                var headerOffsetInRom = codeOffsetInRom - 4; // 4-byte header
+                var headerOffsetInWindow = codeOffsetInWindow + PatchHelper.MirrorHeaderOffset;
 
                 var patchApplied =
-                    PatchHelper.MatchesAt(ccmRom, codeOffsetInRom, PatchHelper.MirrorPatchReplacementCode) &&
-                    PatchHelper.MatchesAt(ccmRom, headerOffsetInRom, PatchHelper.MirrorHeaderEnabled);
+                    PatchHelper.MatchesAt(doorWindow, codeOffsetInWindow, PatchHelper.MirrorPatchReplacementCode) &&
+                    PatchHelper.MatchesAt(doorWindow, headerOffsetInWindow, PatchHelper.MirrorHeaderEnabled);
 
                 applied = patchApplied;
 
@@ -195,10 +194,10 @@ public static class ProfileDumpScanner
                 // the unpatched ones.
                 if (patchApplied == false) // patch NOT applied — save original
                 {
-                    for (var i = 0; i < 4; i++)
-                        original[(ccmRomOffset + headerOffsetInRom + i).ToString()] = ccmRom[headerOffsetInRom + i];
-                    for (var i = 0; i < 50; i++) // 50-byte code block
-                        original[(ccmRomOffset + codeOffsetInRom + i).ToString()] = ccmRom[codeOffsetInRom + i];
+                    for (var i = 0; i < PatchHelper.MirrorHeaderLength; i++)
+                        original[(windowOffset + headerOffsetInWindow + i).ToString()] = doorWindow[headerOffsetInWindow + i];
+                    for (var i = 0; i < PatchHelper.MirrorCodeLength; i++)
+                        original[(windowOffset + codeOffsetInWindow + i).ToString()] = doorWindow[codeOffsetInWindow + i];
                 }
             }
         }
@@ -243,9 +242,9 @@ public static class ProfileDumpScanner
         for (var i = 0; i < byteCount; i++)
         {
             var addresses = CcmCodingDumpHelper.GetCodingAddresses(family, i);
-            var vals = new int[3];
-            for (var j = 0; j < 3; j++)
-                vals[j] = j < addresses.Length && wasRead(addresses[j]) ? dump[addresses[j]] : -1;
+            var vals = new int[ProfileCodingGrid.SetCount];
+            for (var j = 0; j < ProfileCodingGrid.SetCount; j++)
+                vals[j] = j < addresses.Length && wasRead(addresses[j]) ? dump[addresses[j]] : ProfileCodingGrid.Missing;
 
             allSets[i] = vals;
             if (vals[0] >= 0)
