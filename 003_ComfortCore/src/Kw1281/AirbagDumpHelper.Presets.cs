@@ -5,7 +5,7 @@ namespace Comfort.Core.Kw1281;
 /// </summary>
 public static partial class AirbagDumpHelper
 {
-    // PoC known patterns from physical dumps / notes.
+    // Known patterns from physical dumps / notes.
     private static readonly IReadOnlyList<AirbagEquipmentPreset> _presets = new[]
     {
         new AirbagEquipmentPreset(

@@ -145,11 +145,11 @@ public static class AirbagPresenter
     /// </summary>
     public static string DescribeWordPreview(int rawWord, int offset, string formatKey, Func<string, string, string> l)
     {
-        string fallback = l(formatKey, "Raw 0x{0:X4} -> bytes {1:X2} {2:X2} @ 0x{3:X3}");
+        string format = l(formatKey, "Raw 0x{0:X4} -> bytes {1:X2} {2:X2} @ 0x{3:X3}");
         // Byte 1 is the low byte and byte 2 the high byte, so raw 0x1234 at offset 0x40 prints
         // "bytes 34 12 @ 0x040". The localized text must keep the same four placeholders in that
         // order.
-        return string.Format(fallback, rawWord, rawWord & 0xFF, rawWord >> 8, offset);
+        return string.Format(format, rawWord, rawWord & 0xFF, rawWord >> 8, offset);
     }
 
     /// <summary>
@@ -167,16 +167,15 @@ public static class AirbagPresenter
             error = l("airbag.coding.no_dump", "Load or read a dump first.");
             return false;
         }
-        // The limits in the messages (32000, 65535) are fixed here and must be kept in step with
-        // IsValidCodingValue and IsValidWorkshopCode.
+        // The limits in the messages are the ones IsValidCodingValue and IsValidWorkshopCode check.
         if (!TryParseNumber(codingText, out int coding) || !AirbagDumpHelper.IsValidCodingValue(coding))
         {
-            error = string.Format(l("airbag.coding.invalid", "Enter Coding in range 0..{0}."), 32000);
+            error = string.Format(l("airbag.coding.invalid", "Enter Coding in range 0..{0}."), AirbagDumpHelper.MaxCodingValue);
             return false;
         }
         if (!TryParseNumber(workshopText, out int workshop) || !AirbagDumpHelper.IsValidWorkshopCode(workshop))
         {
-            error = string.Format(l("airbag.workshop.invalid", "Enter Workshop code in range 0..{0}."), 65535);
+            error = string.Format(l("airbag.workshop.invalid", "Enter Workshop code in range 0..{0}."), AirbagDumpHelper.MaxWorkshopCode);
             return false;
         }
 

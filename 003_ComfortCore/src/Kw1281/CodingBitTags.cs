@@ -4,7 +4,7 @@ public readonly record struct CodingBitRef(int ByteIndex, int Bit, bool Inverted
 
 public sealed record CodingComboBit(string Tag, int ByteIndex, int Bit, string FallbackLabel);
 
-/// <summary>Logical tags from <c>cfc.*.xml</c> (<c>default → BN:inv</c>) shared by coding readers.</summary>
+/// <summary>Logical tags from the coding checkboxes' <c>Tag</c> attributes in ComfortWindow.xaml (<c>default → BN:inv</c>) shared by coding readers.</summary>
 public static class CodingBitTags
 {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Comfort.Core.Kw1281;
 
 /// <summary>
-/// Pure parser for replayer stdout. Family detection uses the leading three characters of the part number.
+/// Pure parser for the session's ident output (startup log or ReadIdent). Family detection uses the leading three characters of the part number.
 /// </summary>
 public static class ComfortIdentParser
 {

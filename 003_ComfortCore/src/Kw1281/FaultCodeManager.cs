@@ -39,9 +39,9 @@ public static class FaultCodeManager
                     continue;
                 // The line is split only at the first '=', so a description may contain '='; a
                 // repeated code keeps its last line.
-                var eq = line.Split('=', 2, StringSplitOptions.None);
-                if (eq.Length == 2 && eq[0].Trim().Length > 0)
-                    map[eq[0].Trim()] = eq[1].Trim();
+                var parts = line.Split('=', 2, StringSplitOptions.None);
+                if (parts.Length == 2 && parts[0].Trim().Length > 0)
+                    map[parts[0].Trim()] = parts[1].Trim();
             }
         }
 
@@ -64,13 +64,12 @@ public static class FaultCodeManager
 
     private static string? FindFile(string languageCode)
     {
-        var root = AppDataPaths.Fault;
-        var dir = root;
+        var dir = AppDataPaths.Fault;
         // The language file is tried first, then dtc_en.txt; when neither exists this returns
         // null.
-        var lang = Path.Combine(dir, "dtc_" + languageCode + ".txt");
-        if (File.Exists(lang))
-            return lang;
+        var langPath = Path.Combine(dir, "dtc_" + languageCode + ".txt");
+        if (File.Exists(langPath))
+            return langPath;
         var en = Path.Combine(dir, "dtc_en.txt");
         return File.Exists(en) ? en : null;
     }

@@ -14,7 +14,7 @@ namespace Comfort.Core.Kw1281
         public static bool IsSupported(CcmFamily family) => family == CcmFamily.CCM_1J0;
 
         public static int DoorAddress(CcmCodingUnit door) =>
-            CcmCodingUnits.DoorWindow(door) + 436;
+            CcmCodingUnits.DoorWindow(door) + CcmCodingUnits.DoorCodingOffset1J0;
 
         public static bool IsDoorEnabled(byte value) => (value & DoorBit) != 0;
 

@@ -30,7 +30,7 @@ public sealed record ClusterPatchHeader(
     public const int TrailerLength = 2;    // слово после последней записи
 
     /// <summary>Полная длина патч-пакета: заголовок 6 байт + код + замены.</summary>
-    public int TotalLength => 6 + CodeLength + DataLength;
+    public int TotalLength => ClusterPatchHeaderReader.HeaderLength + CodeLength + DataLength;
 
     /// <summary>Число адресов, заменяемых патчем: (DataLength - 2) / 4.</summary>
     public int PatchCount => (DataLength - TrailerLength) / PatchEntryLength;

@@ -72,7 +72,7 @@ public static class ClusterPatchHeaderReader
         {
             problems.Add("cluster.patch.invalid.short_data");
         }
-        else if (header.DataLength % 4 != 2)
+        else if (header.DataLength % ClusterPatchHeader.PatchEntryLength != ClusterPatchHeader.TrailerLength)
         {
             problems.Add("cluster.patch.invalid.data_alignment");
         }
@@ -112,8 +112,7 @@ public static class ClusterPatchHeaderReader
         byte low = (byte)(sum & 0xFF);
         // The result never equals byte [1] without bit 7: with byte [1] = 0x05 and a low sum byte
         // of 0x05, the checksum becomes 0xFA.
-        byte checksum = low == (patch[1] & 0x7F) ? (byte)~low : low;
-        return checksum;
+        return low == (patch[1] & 0x7F) ? (byte)~low : low;
     }
 
     /// <summary>
