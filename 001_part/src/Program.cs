@@ -43,23 +43,23 @@ internal static class Program
         // ── автоматический режим: без окна, только журнал -------------
         if (autoMode)
         {
-            StreamWriter? logWriter2 = null;
-            // If the log cannot be opened the update still runs; log2 then writes nothing because
+            StreamWriter? logWriter = null;
+            // If the log cannot be opened the update still runs; log then writes nothing because
             // the writer stays null.
-            try { logWriter2 = new StreamWriter(logPath, append: true, Encoding.UTF8) { AutoFlush = true }; } catch { }
-            void log2(string msg) { try { logWriter2?.WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] [Updater] {msg}"); } catch { } }
-            log2("=== Comfort.Updater запущен (авто) ===");
-            log2($"Args: wait-pid={waitPid} installer={installerPath} target={targetDir} launch={launchExe}");
+            try { logWriter = new StreamWriter(logPath, append: true, Encoding.UTF8) { AutoFlush = true }; } catch { }
+            void log(string msg) { try { logWriter?.WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] [Updater] {msg}"); } catch { } }
+            log("=== Comfort.Updater запущен (авто) ===");
+            log($"Args: wait-pid={waitPid} installer={installerPath} target={targetDir} launch={launchExe}");
             try
             {
                 // Only the auto mode writes the failure reason here; the manual window shows it on
                 // screen instead.
-                var outcome = UpdateCore.Run(waitPid, installerPath, targetDir, launchExe, log2);
-                if (!outcome.Ok && outcome.Reason is { } r2) log2("Причина: " + r2);
+                var outcome = UpdateCore.Run(waitPid, installerPath, targetDir, launchExe, log);
+                if (!outcome.Ok && outcome.Reason is { } reason) log("Причина: " + reason);
             }
-            catch (Exception ex) { log2($"КРИТИЧЕСКАЯ ОШИБКА: {ex}"); }
-            logWriter2?.Flush();
-            logWriter2?.Close();
+            catch (Exception ex) { log($"КРИТИЧЕСКАЯ ОШИБКА: {ex}"); }
+            logWriter?.Flush();
+            logWriter?.Close();
             return;
         }
 

@@ -119,9 +119,9 @@ internal static class UpdateCore
     /// в этом каталоге вообще не видно (например, если
     /// <c>/DIR</c> не распознался), — тогда показывается, что именно не найдено.
     /// </summary>
-    private static string[] BrokenFiles(string targetDir)
+    private static string[] MissingFiles(string targetDir)
     {
-        var broken = new List<string>();
+        var missing = new List<string>();
         foreach (var name in CoreFiles)
         {
             try
@@ -129,11 +129,11 @@ internal static class UpdateCore
                 // Any exception while checking a file, such as a malformed path, does not count
                 // that file as missing.
                 if (!File.Exists(Path.Combine(targetDir, name)))
-                    broken.Add(name);
+                    missing.Add(name);
             }
             catch (Exception) { /* считаем Ok */ }
         }
-        return broken.ToArray();
+        return missing.ToArray();
     }
 
     /// <summary>
@@ -266,13 +266,13 @@ internal static class UpdateCore
         // код выхода 0 не гарантирует, что Comfort теперь в каталоге: он читается
         // через /DIR, и если Inno Setup его не пропустил (или каталог указывает не
         // туда), всё равно получается успех без единого Comfort.exe.
-        var broken = BrokenFiles(targetDir);
-        if (broken.Length > 0)
+        var missing = MissingFiles(targetDir);
+        if (missing.Length > 0)
         {
-            log($"Установка неполная, не хватает: {string.Join(", ", broken)}");
+            log($"Установка неполная, не хватает: {string.Join(", ", missing)}");
             installed = false;
             failureReason = "Установка получилась неполной — не хватает файлов: "
-                          + string.Join(", ", broken) + ".\n"
+                          + string.Join(", ", missing) + ".\n"
                           + $"Запустите установщик вручную: {installerPath}";
         }
 

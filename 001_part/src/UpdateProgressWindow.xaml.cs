@@ -75,8 +75,7 @@ public partial class UpdateProgressWindow : Window
                 "kw1281-ui", "settings.json");
             if (File.Exists(settingsPath))
             {
-                var json = File.ReadAllText(settingsPath);
-                using var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(File.ReadAllText(settingsPath));
                 if (doc.RootElement.TryGetProperty("Theme", out var themeProp))
                 {
                     var th = themeProp.GetString();
