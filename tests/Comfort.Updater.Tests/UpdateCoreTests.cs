@@ -48,14 +48,14 @@ public sealed class UpdateCoreTests : IDisposable
         Directory.CreateDirectory(Target);
         foreach (var name in new[] { "Comfort.exe", "Comfort.dll", "Comfort.Core.dll", "Comfort.runtimeconfig.json" })
             File.WriteAllText(Path.Combine(Target, name), "old");
-        var count = Path.Combine(_root, "runs");
-        var installer = WriteInstaller($"echo run >> {count}\nexit 3\n");
+        var runsFile = Path.Combine(_root, "runs");
+        var installer = WriteInstaller($"echo run >> {runsFile}\nexit 3\n");
 
         var outcome = Run(installer);
 
         Assert.False(outcome.Ok);
         Assert.Contains("кодом 3", outcome.Reason);
-        Assert.Equal(2, File.ReadAllLines(count).Length);
+        Assert.Equal(2, File.ReadAllLines(runsFile).Length);
         Assert.True(File.Exists(installer));
     }
 
