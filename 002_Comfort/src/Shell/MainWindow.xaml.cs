@@ -426,7 +426,7 @@ public partial class MainWindow : Window
         LogAction(area, msg);
     }
 
-    // ================= МОДУЛЬ 2: С чтением/записью EEPROM =================
+    // ================= С чтением/записью EEPROM =================
 
     private int GetWriteChunkSize()
     {
@@ -604,7 +604,7 @@ public partial class MainWindow : Window
         });
     }
 
-    private async void ReadEepromStub_Click(object sender, RoutedEventArgs e)
+    private async void ReadEeprom_Click(object sender, RoutedEventArgs e)
     {
         await ReadFullDumpAsync();
     }
@@ -731,7 +731,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void WriteEepromStub_Click(object sender, RoutedEventArgs e)
+    private async void WriteEeprom_Click(object sender, RoutedEventArgs e)
     {
         await WriteDumpAsync();
     }
@@ -1004,7 +1004,7 @@ public partial class MainWindow : Window
     {
         return path.Contains(' ') ? "\"" + path + "\"" : path;
     }
-    private void OpenDumpStub_Click(object sender, RoutedEventArgs e)
+    private void OpenDump_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -2020,7 +2020,7 @@ public partial class MainWindow : Window
         LogAction("Profiles", string.Format(loc.T("profiles.saved"), _currentProfile.Name));
     }
 
-    private void ProfileSaveCurrent_Click(object sender, RoutedEventArgs e)
+    private void ProfileFillFromIdent_Click(object sender, RoutedEventArgs e)
     {
         if (_currentProfile == null) return;
         var loc = LocalizationManager.Instance;

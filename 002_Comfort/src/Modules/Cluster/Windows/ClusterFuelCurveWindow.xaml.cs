@@ -161,9 +161,9 @@ namespace Comfort.Modules.Cluster.Windows
             double Xp(double liters) => 14 + (liters - MinLiters) / MaxLiters * plotW;
             double Yp(double t01) => 22 + plotH - t01 * plotH;
 
-            // The 60.001 bound keeps the 60 L line despite floating-point accumulation, giving 13
+            // The 0.001 margin keeps the 60 L line despite floating-point accumulation, giving 13
             // lines at 0, 5, …, 60.
-            for (double lit = 0; lit <= 60.001; lit += 5.0)
+            for (double lit = MinLiters; lit <= MaxLiters + 0.001; lit += 5.0)
             {
                 double x = Xp(lit);
                 ChartCanvas.Children.Add(new Line { Style = (Style)FindResource("GridLine"), X1 = x, Y1 = 22, X2 = x, Y2 = 22 + plotH });
@@ -180,15 +180,15 @@ namespace Comfort.Modules.Cluster.Windows
             ChartCanvas.Children.Add(new Line { X1 = 14, Y1 = 22 + plotH, X2 = 14 + plotW, Y2 = 22 + plotH, Stroke = axisBrush, StrokeThickness = 1 });
 
             // Tank gauge line, shifted by the parallel-shift slider but still not real.
-            double x1 = Math.Clamp(CurveStartLiters + _shiftLiters, MinLiters, MaxLiters);
+            double startLiters = Math.Clamp(CurveStartLiters + _shiftLiters, MinLiters, MaxLiters);
             // With the full +2 L shift the line runs from 4 to 57 L; the clamp only matters if the
             // shift range is widened past the 0..60 plot.
-            double x2 = Math.Clamp(CurveEndLiters + _shiftLiters, MinLiters, MaxLiters);
-            ChartCanvas.Children.Add(new Line { X1 = Xp(x1), Y1 = Yp(0.05), X2 = Xp(x2), Y2 = Yp(0.95), Stroke = (Brush)FindResource("App.Signal.Diff"), StrokeThickness = 2.5 });
+            double endLiters = Math.Clamp(CurveEndLiters + _shiftLiters, MinLiters, MaxLiters);
+            ChartCanvas.Children.Add(new Line { X1 = Xp(startLiters), Y1 = Yp(0.05), X2 = Xp(endLiters), Y2 = Yp(0.95), Stroke = (Brush)FindResource("App.Signal.Diff"), StrokeThickness = 2.5 });
 
             // "Please refuel" warning-threshold vertical marker.
-            double warnX = Math.Clamp(_warningLiters, MinLiters, MaxLiters);
-            ChartCanvas.Children.Add(new Line { X1 = Xp(warnX), Y1 = 22, X2 = Xp(warnX), Y2 = 22 + plotH, Stroke = (Brush)FindResource("App.Signal.Err"), StrokeThickness = 2 });
+            double warnLiters = Math.Clamp(_warningLiters, MinLiters, MaxLiters);
+            ChartCanvas.Children.Add(new Line { X1 = Xp(warnLiters), Y1 = 22, X2 = Xp(warnLiters), Y2 = 22 + plotH, Stroke = (Brush)FindResource("App.Signal.Err"), StrokeThickness = 2 });
         }
 
         private void AddAxisLabel(double x, double y, string text)

@@ -214,9 +214,9 @@ namespace Comfort.Modules.Cluster.Windows
                     else if (_ledStagingAvailable) NeedlesweepLedStagingRadio.IsChecked = true;
                     else if (_fullsweepAvailable) NeedlesweepFullsweepRadio.IsChecked = true;
                     break;
-                // This branch covers Unreadable and any other state. It sets the controls the same
+                // This branch covers Unknown and any other state. It sets the controls the same
                 // way as Off, but the status text below differs.
-                default: // Unreadable
+                default: // Unknown
                     NeedlesweepActiveCheck.IsChecked = false;
                     if (_standardAvailable) NeedlesweepStandardRadio.IsChecked = true;
                     else if (_ledStagingAvailable) NeedlesweepLedStagingRadio.IsChecked = true;

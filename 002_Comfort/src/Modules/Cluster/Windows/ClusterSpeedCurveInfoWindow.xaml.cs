@@ -20,7 +20,7 @@ public partial class ClusterSpeedCurveInfoWindow : Window
     /// Angles are needle degrees from the zero position, not speeds. The labels only give
     /// approximate speeds at those angles.
     /// </summary>
-    private static readonly (double AngleClockDeg, string Label)[] Ticks = new[]
+    private static readonly (double NeedleDeg, string Label)[] Ticks = new[]
     {
         (0d, "0"), (105d, "ca.105"), (130d, "ca.130"), (180d, "ca.180"), (260d, "ca.260"), (280d, "Max ca.280"),
     };
@@ -55,13 +55,13 @@ public partial class ClusterSpeedCurveInfoWindow : Window
             // For example, 0 + 240 gives 240°, and 280 + 240 = 520° lands on the same spot as
             // 160°, a little right of the bottom.
             var clockDeg = StartClockDeg + angle;
-            // Ticks run from radius 78 inward to the drawn circle at radius 90, which matches the
+            // Ticks run from radius 78 outward to the drawn circle at radius 90, which matches the
             // 180-wide ellipse centred at 120.
-            var outer = PointAtClockDegrees(clockDeg, 78);
-            var inner = PointAtClockDegrees(clockDeg, Radius);
+            var inner = PointAtClockDegrees(clockDeg, 78);
+            var outer = PointAtClockDegrees(clockDeg, Radius);
             TicksCanvas.Children.Add(new Line
             {
-                X1 = outer.X, Y1 = outer.Y, X2 = inner.X, Y2 = inner.Y,
+                X1 = inner.X, Y1 = inner.Y, X2 = outer.X, Y2 = outer.Y,
                 Stroke = tickBrush, StrokeThickness = 1.5,
             });
 

@@ -652,7 +652,7 @@ public partial class ComfortWindow : Window
             MessageBoxImage.Information);
     }
 
-    private async void ApplyStub_Click(object sender, RoutedEventArgs e)
+    private async void ApplyChanges_Click(object sender, RoutedEventArgs e)
     {
         await WriteChangesAsync();
     }

@@ -32,7 +32,7 @@ public partial class EasyCcmWindow
     private readonly int _controllerAddress;
 
     /// <summary>
-    /// KWP session the Connector window keeps open; the edit window borrows it instead of opening its own.
+    /// KWP session the main window keeps open; the edit window borrows it instead of opening its own.
     /// </summary>
     private readonly Kw1281Session _sharedSession;
 
@@ -66,7 +66,7 @@ public partial class EasyCcmWindow
     private int ByteCount => _byteCount;
 
     /// <summary>Unit whose coding is edited and written.</summary>
-    private CcmCodingUnit _unit => _units.Current;
+    private CcmCodingUnit CurrentUnit => _units.Current;
 
     /// <summary>Coding address layout of the edited unit.</summary>
     private CcmCodingLayout? CurrentLayout => _units.CurrentLayout;
@@ -284,7 +284,7 @@ public partial class EasyCcmWindow
         }
 
         // Re-selecting the same unit must not reload the window.
-        if (unit == _unit)
+        if (unit == CurrentUnit)
         {
             return;
         }
@@ -349,14 +349,14 @@ public partial class EasyCcmWindow
         {
             bool isFullDump;
             CcmCodingSegment segment;
-            if (CcmCodingUnits.IsDoor(_unit))
+            if (CcmCodingUnits.IsDoor(CurrentUnit))
             {
                 // Door module coding lies outside the comfort module layout: a bare coding file
                 // and a full dump are told apart, both use the segment reader with the door layout.
                 segment = LoadDoorCodingFromFile(dlg.FileName, CurrentLayout.Value, out isFullDump);
                 ApplyLoadedCodingToEditedBytes(segment.Bytes, segment.Mismatches);
                 Log($"EasyCCM: door coding loaded: {dlg.FileName}; " +
-                    $"door={CcmCodingUnits.DiagnosticAddress(_unit)}; " +
+                    $"door={CcmCodingUnits.DiagnosticAddress(CurrentUnit)}; " +
                     $"bytes={segment.Bytes.Count}; fullDump={isFullDump}");
                 foreach (var warning in segment.Warnings)
                 {
@@ -425,7 +425,7 @@ public partial class EasyCcmWindow
 
         var dr = ThemedMessageBox.Show(
             L("easyccm.dialog.confirm_write.body", "Записать изменения в EEPROM?\n\n") +
-            L(CcmCodingUnits.NameKey(_unit), CcmCodingUnits.DiagnosticAddress(_unit)) + Environment.NewLine + Environment.NewLine +
+            L(CcmCodingUnits.NameKey(CurrentUnit), CcmCodingUnits.DiagnosticAddress(CurrentUnit)) + Environment.NewLine + Environment.NewLine +
             CodingWritePlanner.DescribeChanges(plan),
             L("easyccm.dialog.confirm_write.title", "Подтверждение"),
             MessageBoxButton.YesNo,
@@ -526,7 +526,7 @@ public partial class EasyCcmWindow
         }
 
         var text = LF("easyccm.addresses.value", "Byte {0} in EEPROM: {1}", _selectedByteIndex, string.Join(", ", addresses.Select(a => $"0x{a:X4}")));
-        if (CcmCodingUnits.IsDoor(_unit))
+        if (CcmCodingUnits.IsDoor(CurrentUnit))
         {
             // Door units get an extra note when the localization provides one.
             var unverified = L("easyccm.desc.door.unverified", "");
@@ -541,7 +541,7 @@ public partial class EasyCcmWindow
 
     #endregion
 
-    #region Kw1281Cli
+    #region Kw1281 session
 
     private async Task<(bool Success, string StdOut)> RunKw1281Async(string commandWithoutAddress)
     {
@@ -845,7 +845,7 @@ public partial class EasyCcmWindow
 
     /// <summary>Reads the coding of the current unit again, used after writes.</summary>
     private Task ReadEepromAndFillUiAsync() =>
-        ReadUnitsAsync(new[] { _unit });
+        ReadUnitsAsync(new[] { CurrentUnit });
 
     /// <summary>Reads the coding of every unit.</summary>
     private Task ReadAllUnitsAsync() =>
@@ -889,7 +889,7 @@ public partial class EasyCcmWindow
                 }
 
                 _units.ApplyRead(read);
-                if (unit == _unit)
+                if (unit == CurrentUnit)
                 {
                     // The window keeps its own reference to the mismatches, so it is refreshed
                     // here for the shown unit; other units keep theirs in their cached state.
@@ -902,7 +902,7 @@ public partial class EasyCcmWindow
             }
 
             // Without debug mode an unselectable unit is replaced by the first selectable one.
-            if (!_debugMode && !_units.IsSelectable(_unit))
+            if (!_debugMode && !_units.IsSelectable(CurrentUnit))
             {
                 var firstLive = _units.FirstSelectable();
                 if (firstLive is { } live)
