@@ -1015,8 +1015,7 @@ public partial class MainWindow : Window
                 CheckFileExists = true,
                 Multiselect = false
             };
-            bool? res = dlg.ShowDialog(this);
-            if (res != true)
+            if (dlg.ShowDialog(this) != true)
                 return;
 
             string path = dlg.FileName;
@@ -1188,9 +1187,7 @@ public partial class MainWindow : Window
 
     private string GetDefaultLogsDir()
     {
-        string exeDir = AppContext.BaseDirectory;
-
-        return Path.Combine(exeDir, "logs");
+        return Path.Combine(AppContext.BaseDirectory, "logs");
     }
 
     private string GetLogsDir()
@@ -1475,8 +1472,7 @@ public partial class MainWindow : Window
             Owner = this
         };
 
-        bool? res = dlg.ShowDialog();
-        if (res == true)
+        if (dlg.ShowDialog() == true)
         {
             UpdateInfoBlock();
             UpdateStatusBlock();

@@ -424,7 +424,7 @@ namespace Comfort.Modules.Cluster.Windows
                 1 => ServiceQg1Radio,
                 2 => ServiceQg2Radio,
                 3 => ServiceUsaRadio,
-                _ => (RadioButton?)null,
+                _ => null,
             };
             if (radio != null)
                 radio.IsChecked = true;

@@ -101,8 +101,7 @@ namespace Comfort.Modules.Cluster.Windows
             // The items must be filled before RefreshVehicleIconUi selects one by index.
             foreach (var option in VehicleIconOptions)
             {
-                byte value = option.Value; string key = option.LabelKey; string fallback = option.FallbackLabel;
-                VehicleIconCombo.Items.Add(new ComboBoxItem { Content = L(key, fallback), Tag = value });
+                VehicleIconCombo.Items.Add(new ComboBoxItem { Content = L(option.LabelKey, option.FallbackLabel), Tag = option.Value });
             }
 
             // The Refresh calls set checked states and enabled states. ApplyAllButton_Click later

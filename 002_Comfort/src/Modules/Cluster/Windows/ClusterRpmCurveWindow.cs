@@ -331,7 +331,7 @@ public partial class ClusterRpmCurveWindow : Window
         AddAxisLabel(0, 10 + plotH + 4, "0");
         // The labels show the truncated integer of the top rpm and step values.
         AddAxisLabel(34 + plotW - 10, 10 + plotH + 4, ((int)maxRpm).ToString(CultureInfo.InvariantCulture));
-        AddAxisLabel(2, 8, ((int)maxSteps).ToString(CultureInfo.InvariantCulture));
+        AddAxisLabel(2, 8, maxSteps.ToString(CultureInfo.InvariantCulture));
     }
 
     private void AddAxisLabel(double x, double y, string text)

@@ -154,8 +154,7 @@ public partial class ComfortAdaptationWindow : Window
             }
             // Only the value the module confirms is shown; the text typed by the user is left
             // unchanged.
-            var value = AdaptationCommandResult.ConfirmedValue(result);
-            CurrentValueText.Text = value.ToString();
+            CurrentValueText.Text = AdaptationCommandResult.ConfirmedValue(result).ToString();
             StatusText.Text = string.Format(L("comfort.adapt.status.read_done", "Channel {0} = {1}"), channel, CurrentValueText.Text);
         }
         catch (Exception ex)

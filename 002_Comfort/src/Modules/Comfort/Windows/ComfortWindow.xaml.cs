@@ -1771,8 +1771,7 @@ public partial class ComfortWindow : Window
         // The skipped list is rebuilt on every check, so a door reported absent earlier does not
         // stay marked.
         _mirrorFoldSkippedDoors.Clear();
-        IReadOnlyList<MirrorFoldProfile> profiles = MirrorFoldHelper.GetProfiles(FamilyText());
-        foreach (MirrorFoldProfile profile in profiles)
+        foreach (MirrorFoldProfile profile in MirrorFoldHelper.GetProfiles(FamilyText()))
         {
             // Any side key other than "passenger" is treated as the driver door.
             CcmCodingUnit door = profile.SideKey == "passenger" ? CcmCodingUnit.DoorFrontRight : CcmCodingUnit.DoorFrontLeft;

@@ -124,8 +124,7 @@ namespace Comfort.Modules.Comfort.Windows
                 for (int a = 4352; a <= 4372; a++) baseAddrs.Add(a);
             }
 
-            var known = MirrorFoldHelper.GetKnownAddresses(fam);
-            foreach (var a in known) baseAddrs.Add(a);
+            foreach (var a in MirrorFoldHelper.GetKnownAddresses(fam)) baseAddrs.Add(a);
 
             foreach (var a in baseAddrs)
                 AddressOptions.Add(a.ToString("00000", CultureInfo.InvariantCulture));
@@ -380,8 +379,7 @@ namespace Comfort.Modules.Comfort.Windows
                 if (!File.Exists(tempBinPath))
                     throw new FileNotFoundException("Dump file not created", tempBinPath);
 
-                var data = await File.ReadAllBytesAsync(tempBinPath);
-                return data;
+                return await File.ReadAllBytesAsync(tempBinPath);
             }
             finally
             {

@@ -169,17 +169,15 @@ public partial class DumpEditorWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        var bytes = File.ReadAllBytes(path);
-        LoadBytes(bytes, path);
+        LoadBytes(File.ReadAllBytes(path), path);
     }
 
     private bool ConfirmDiscardIfNeeded()
     {
         if (!_modified) return true;
-        var r = ThemedMessageBox.Show(this,
+        return ThemedMessageBox.Show(this,
             L("dumpEditor.confirm_discard.body", "There are unsaved changes. Close without saving?"),
-            L("dumpEditor.msg.title", "Dump"), MessageBoxButton.YesNo, MessageBoxImage.Question);
-        return r == MessageBoxResult.Yes;
+            L("dumpEditor.msg.title", "Dump"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
     }
 
     protected override void OnClosing(CancelEventArgs e)
