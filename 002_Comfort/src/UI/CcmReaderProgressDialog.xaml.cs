@@ -111,7 +111,7 @@ namespace Comfort.UI
                 var fi = new FileInfo(dumpPath);
                 // The dump is accepted when it is at least half the expected size: 20992 / 2 =
                 // 10496 bytes.
-                if (fi.Length < 20992 / 2)
+                if (fi.Length < ExpectedDumpBytes / 2)
                     return (false, $"Файл дампа слишком мал ({fi.Length} байт).");
 
                 _targetPercent = 100;

@@ -38,7 +38,7 @@ public partial class AirbagWindow : Window
 
     public string Port { get; private set; } = "COM1";
     public int Baud { get; private set; } = 9600;
-    public int ControllerAddress { get; private set; } = 15;
+    public int ControllerAddress { get; private set; } = AirbagRunner.UiAddress;
 
     public AirbagWindow()
     {
@@ -151,7 +151,7 @@ public partial class AirbagWindow : Window
         // A zero or negative saved baud rate falls back to 9600.
         Baud = cfg.BaudRate > 0 ? cfg.BaudRate : 9600;
         // The address is always 15, whatever the settings say.
-        ControllerAddress = 15;
+        ControllerAddress = AirbagRunner.UiAddress;
         _logsDir = GetLogsDirFromSettings();
         TryEnsureDirectory(_logsDir);
         Log($"Airbag settings resolved: Port={Port}, Baud={Baud}, Addr={ControllerAddress}, LogsDir={_logsDir}");

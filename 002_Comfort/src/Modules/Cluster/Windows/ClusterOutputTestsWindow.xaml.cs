@@ -14,7 +14,7 @@ namespace Comfort.Modules.Cluster.Windows
     /// </summary>
     public partial class ClusterOutputTestsWindow : Window
     {
-        private const int ControllerAddress = 0x11;
+        private const int ControllerAddress = ClusterRunner.UiAddress;
         private readonly Kw1281Session _sharedSession;
         private Kw1281Session _ownedSession;
         private Kw1281Session _session;
@@ -23,7 +23,7 @@ namespace Comfort.Modules.Cluster.Windows
 
         /// <summary>
         /// Pass an open session to reuse it; with null, Start opens and owns its own link to
-        /// controller 0x11.
+        /// the cluster.
         /// </summary>
         public ClusterOutputTestsWindow(Kw1281Session sharedSession = null)
         {

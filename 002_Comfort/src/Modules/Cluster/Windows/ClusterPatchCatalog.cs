@@ -52,7 +52,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "sweep501_92a3", Family = "VWK501MH", RomId = "92A3",
-            Kind = ClusterPatchKind.NeedleSweep, DefaultOffset = 0x04F4,
+            Kind = ClusterPatchKind.NeedleSweep, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk501,
             SourceUrl = Graeme501Sweep,
             Bytes = ParseHex(
                 "97 1A 7E 01 92 A3 00 00 00 00 00 00 00 00 00 0A A4 02 85 02 0A 0A 65 02 84 02 4C 24 85 00 00 00\r\n" +
@@ -72,7 +72,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "sweep501_00a4", Family = "VWK501MH", RomId = "00A4",
-            Kind = ClusterPatchKind.NeedleSweep, DefaultOffset = 0x04F4,
+            Kind = ClusterPatchKind.NeedleSweep, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk501,
             SourceUrl = Graeme501Sweep,
             Bytes = ParseHex(
                 "F0 1A 80 01 00 A4 00 00 00 00 00 00 00 00 00 00 00 0A A4 02 85 02 0A 0A 65 02 84 02 4C 24 85 00\r\n" +
@@ -92,7 +92,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "sweep501_10a4", Family = "VWK501MH", RomId = "10A4",
-            Kind = ClusterPatchKind.NeedleSweep, DefaultOffset = 0x04F4,
+            Kind = ClusterPatchKind.NeedleSweep, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk501,
             SourceUrl = Graeme501Sweep,
             Bytes = ParseHex(
                 "16 1A 7E 01 10 A4 00 00 00 00 00 00 00 00 00 0A A4 02 85 02 0A 0A 65 02 84 02 4C 24 85 00 00 00\r\n" +
@@ -112,7 +112,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "fullsweep501_92a3", Family = "VWK501MH", RomId = "92A3",
-            Kind = ClusterPatchKind.LedFullSweep, DefaultOffset = 0x04F4,
+            Kind = ClusterPatchKind.LedFullSweep, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk501,
             SourceUrl = Hayperek501Full,
             Bytes = ParseHex(
                 "2A 16 66 01 92 A3 5A AC BA 0C A5 8A C9 0E F0 06 9C 0E 0F 4C 09 0F AD 0D 0F F0 09 E0 0E D0 F4 9C\r\n" +
@@ -132,7 +132,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "fullsweep501_00a4", Family = "VWK501MH", RomId = "00A4",
-            Kind = ClusterPatchKind.LedFullSweep, DefaultOffset = 0x04F4,
+            Kind = ClusterPatchKind.LedFullSweep, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk501,
             SourceUrl = Hayperek501Full,
             Bytes = ParseHex(
                 "FB 16 56 01 00 A4 5A AC B8 0C A5 8A C9 0E F0 06 9C 0C 0F 4C 07 0F AD 0B 0F F0 09 E0 0E D0 F4 9C\r\n" +
@@ -151,7 +151,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "fullsweep501_10a4", Family = "VWK501MH", RomId = "10A4",
-            Kind = ClusterPatchKind.LedFullSweep, DefaultOffset = 0x04F4,
+            Kind = ClusterPatchKind.LedFullSweep, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk501,
             SourceUrl = Hayperek501Full,
             Bytes = ParseHex(
                 "A9 16 66 01 10 A4 5A AC BA 0C A5 8A C9 0E F0 06 9C 0E 0F 4C 09 0F AD 0D 0F F0 09 E0 0E D0 F4 9C\r\n" +
@@ -171,7 +171,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "ledstaging501_10a4", Family = "VWK501MH", RomId = "10A4",
-            Kind = ClusterPatchKind.LedStaging, DefaultOffset = 0x04F4,
+            Kind = ClusterPatchKind.LedStaging, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk501,
             SourceUrl = Hayperek501Full,
             Bytes = ParseHex(
                 "FE 16 66 01 10 A4 5A AC BA 0C A5 8A C9 0E F0 06\r\n" +
@@ -204,7 +204,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "sweepoff501_10a4", Family = "VWK501MH", RomId = "10A4",
-            Kind = ClusterPatchKind.NeedleSweepOff, DefaultOffset = 0x04F4,
+            Kind = ClusterPatchKind.NeedleSweepOff, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk501,
             SourceUrl = Hayperek501Full,
             Bytes = ParseHex(
                 "AF 9A 1A 00 10 A4 29 07 C9 05 90 02 A9 04 0A 4C\r\n" +
@@ -217,7 +217,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "sweep503_00ae", Family = "VWK503MH", RomId = "00AE",
-            Kind = ClusterPatchKind.NeedleSweep, DefaultOffset = 0x04F6,
+            Kind = ClusterPatchKind.NeedleSweep, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk503,
             SourceUrl = Graeme503Sweep,
             Bytes = ParseHex(
                 "56 1A A4 01 00 AE 5A AC C1 0C A5 8A C9 0E F0 06 9C 20 0F 4C 1B 0F AD 1F 0F F0 09 E0 0E D0 F4 9C\r\n" +
@@ -239,7 +239,7 @@ public static class ClusterPatchCatalog
         new ClusterPatchDefinition
         {
             Id = "fullsweep503_00ae", Family = "VWK503MH", RomId = "00AE",
-            Kind = ClusterPatchKind.LedFullSweep, DefaultOffset = 0x04F6,
+            Kind = ClusterPatchKind.LedFullSweep, DefaultOffset = ClusterPatchHeaderReader.OffsetVwk503,
             SourceUrl = Hayperek503Full,
             Bytes = ParseHex(
                 "F4 16 60 01 00 AE 5A AC C1 0C A5 8A C9 0E F0 06 9C 25 0F 4C 20 0F AD 24 0F F0 09 E0 0E D0 F4 9C\r\n" +
