@@ -16,12 +16,7 @@ public static class ClusterPatchStatusReader
     /// </summary>
     public static PatchActiveStatus Get(ClusterPatchDefinition def, ClusterDumpReader? dump)
     {
-        ClusterDumpReader memory;
-        if (def.IsVerified && dump is ClusterDumpReader d)
-        {
-            memory = d;
-        }
-        else
+        if (!def.IsVerified || dump is not ClusterDumpReader memory)
         {
             return PatchActiveStatus.Unknown;
         }
@@ -32,10 +27,9 @@ public static class ClusterPatchStatusReader
         {
             return PatchActiveStatus.Unknown;
         }
-        byte? mask = def.BitMask;
         // A mask only applies to a one-byte slice; for longer slices the full comparison below is
         // used.
-        if (mask is byte m && current.Length == 1)
+        if (def.BitMask is byte m && current.Length == 1)
         {
             // Only the bits in the mask are compared, so other settings sharing the byte do not
             // affect the status.
@@ -116,14 +110,9 @@ public static class ClusterPatchStatusReader
     /// </summary>
     public static ClusterPatchMismatch? FindMismatch(ClusterPatchDefinition? def, ClusterDumpReader? dump, int offset, byte[] newBytes)
     {
-        ClusterDumpReader memory;
         // Without expected old bytes there is nothing to compare against, so no mismatch is
         // reported.
-        if (def?.ExpectedOldBytes is not null && dump is ClusterDumpReader d)
-        {
-            memory = d;
-        }
-        else
+        if (def?.ExpectedOldBytes is null || dump is not ClusterDumpReader memory)
         {
             return null;
         }
@@ -155,12 +144,7 @@ public static class ClusterPatchStatusReader
     /// </summary>
     public static byte[] PrepareBytes(ClusterPatchDefinition? def, ClusterDumpReader? dump, int offset, byte[] requested)
     {
-        byte mask;
-        if (def?.BitMask is byte m)
-        {
-            mask = m;
-        }
-        else
+        if (def?.BitMask is not byte mask)
         {
             return requested;
         }
@@ -172,8 +156,7 @@ public static class ClusterPatchStatusReader
         }
         // Without the current byte, the bits outside the mask cannot be kept, so writing is
         // refused.
-        byte? current = dump?.Byte(offset);
-        if (current is not byte cur)
+        if (dump?.Byte(offset) is not byte cur)
         {
             throw new InvalidOperationException("Сначала прочитайте блок EEPROM с этой настройкой.");
         }
