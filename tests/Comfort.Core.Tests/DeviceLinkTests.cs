@@ -126,6 +126,18 @@ public sealed class DeviceLinkTests : IDisposable
     }
 
     [Fact]
+    public async Task EepromDumpWindowRead_UsesItsOwnPort()
+    {
+        // The window's port names the car; the saved port names none.
+        SettingsStore.Current.PortName = Path.Combine(_car.Folder, "COM9");
+        var result = await EepromDumpReader.ReadAsync("1C0", Path.Combine(_car.Folder, "logs"), 46, _car.Folder, 9600);
+
+        var (start, length) = EepromDumpReader.GetRange("1C0");
+        Assert.Equal(EepromDumpOutcome.Ok, result.Outcome);
+        Assert.Equal(_car.Image(0x46)[start..(start + length)], result.Bytes);
+    }
+
+    [Fact]
     public async Task FaultCodes_AreReadAndCleared()
     {
         using var lease = await ComfortSessionLease.AcquireAsync(null, 46);

@@ -46,16 +46,21 @@ public static class EepromDumpReader
 
     /// <summary>
     /// Runs <c>DumpEeprom</c> in the module and loads the written file back into bytes. The range is the
-    /// module's own coding dump range; the lease serializes the session, the raw command output goes to the log.
+    /// module's own coding dump range; the session is opened on the given port and baud, the raw command output
+    /// goes to the log.
     /// </summary>
     /// <param name="family">Module type for <c>DumpEeprom</c>; an empty value reads as <c>1J0</c>.</param>
     /// <param name="logsDir">Logs directory of the session; it is created when missing.</param>
     /// <param name="uiAddress">UI address — must be on the comfort bus.</param>
+    /// <param name="port">Port the session is opened on.</param>
+    /// <param name="baud">Baud rate the session is opened with.</param>
     /// <param name="log">Log sink for the command and the console output; <c>null</c> for silence.</param>
     public static async Task<EepromDumpResult> ReadAsync(
         string family,
         string logsDir,
         int uiAddress,
+        string port,
+        int baud,
         System.Action<string>? log = null,
         System.Threading.CancellationToken ct = default)
     {
@@ -79,11 +84,11 @@ public static class EepromDumpReader
         try
         {
             System.IO.Directory.CreateDirectory(logsDir);
-            // The lease is released before the file is read back, so the session is not held
-            // during disk I/O.
-            using (var lease = await ComfortSessionLease.AcquireAsync(null, uiAddress, ct))
+            // The session is released before the file is read back, so it is not held during
+            // disk I/O.
+            using (var session = await Kw1281Session.OpenAsync(port, baud, uiAddress, ct))
             {
-                var raw = await lease.Session.RunCommandAsync(command, ct);
+                var raw = await session.RunCommandAsync(command, ct);
                 if (!string.IsNullOrWhiteSpace(raw))
                     log?.Invoke(raw.TrimEnd());
             }

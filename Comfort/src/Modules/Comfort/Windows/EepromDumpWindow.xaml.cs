@@ -23,8 +23,8 @@ namespace Comfort.Modules.Comfort.Windows
 
         public string Family { get; }
         public string LogsDir { get; }
-        public string Port { get; set; } = "COM1";
-        public int Baud { get; set; } = 10400;
+        public string Port { get; set; } = ConnectionSettings.Port;
+        public int Baud { get; set; } = ConnectionSettings.Baud;
         public string ControllerAddress { get; set; } = "46";
 
         private string _statusText = string.Empty;
@@ -191,6 +191,8 @@ namespace Comfort.Modules.Comfort.Windows
                     Family,
                     LogsDir,
                     address,
+                    Port,
+                    Baud,
                     Log,
                     default(CancellationToken));
 
